@@ -1,0 +1,50 @@
+// The hosts' part, as Revit and the QuaviBex loader would do it: a stand-in Revit session with a small model,
+// and each plug-in's App and commands started in it. No runtime context is registered (no loader is here),
+// so every command answers with its licence refusal.
+using System;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+
+namespace RevitHost
+{
+    internal static class Program
+    {
+        private static void Main()
+        {
+            var doc = BuildModel();
+            var uiApp = new UIApplication(doc);
+            uiApp.ActiveUIDocument.ActiveView = new View(doc, "План 1");
+
+            Run("002 Назначить хосты DS", new Intersection.CheckDsOwnershipCommand(), uiApp);
+        }
+
+        /// <summary>A level, a wall on it, a slab over it and a DirectShape on the slab.</summary>
+        private static Document BuildModel()
+        {
+            var doc = new Document("RevitHost");
+            var level = new Level(doc, "Уровень 1", 0);
+            new Wall(doc, Line.CreateBound(new XYZ(0, 0, 0), new XYZ(20, 0, 0)), 0.656, 10, level);
+            new Floor(doc, new[] { new XYZ(0, 0, 10), new XYZ(20, 0, 10), new XYZ(20, 15, 10), new XYZ(0, 15, 10) }, 0.656);
+            using (var t = new Transaction(doc, "DirectShape"))
+            {
+                t.Start();
+                var ds = DirectShape.CreateElement(doc, new ElementId(BuiltInCategory.OST_GenericModel));
+                var loop = new CurveLoop();
+                loop.Append(Line.CreateBound(new XYZ(1, 1, 10), new XYZ(3, 1, 10)));
+                loop.Append(Line.CreateBound(new XYZ(3, 1, 10), new XYZ(3, 3, 10)));
+                loop.Append(Line.CreateBound(new XYZ(3, 3, 10), new XYZ(1, 3, 10)));
+                loop.Append(Line.CreateBound(new XYZ(1, 3, 10), new XYZ(1, 1, 10)));
+                ds.SetShape(new GeometryObject[] { GeometryCreationUtilities.CreateExtrusionGeometry(new[] { loop }, XYZ.BasisZ, 0.00656168) });
+                t.Commit();
+            }
+            return doc;
+        }
+
+        private static void Run(string name, IExternalCommand command, UIApplication uiApp)
+        {
+            string message = string.Empty;
+            var result = command.Execute(new ExternalCommandData(uiApp), ref message, new ElementSet());
+            Console.WriteLine(name + ": " + result + (string.IsNullOrEmpty(message) ? string.Empty : " — " + message));
+        }
+    }
+}
