@@ -144,7 +144,7 @@ namespace CreateSections
                                     var v2 = WallViews.CreateWallAcross(
                                         doc, typeId, w,
                                         $"W{w.Id.ValueToLong()}_F_Поперек",
-                                        res.Common.FW.Across, extraPositiveAlongView: 0.0);
+                                        res.Common.FW.Across, extraInsideMm: 0.0);
                                     if (v2 != null) { sheetViews.Add(v2); Utilits.TryApplyTemplate(v2, res.Common.FW.Across.TemplateId); }
                                 }
 
@@ -154,7 +154,7 @@ namespace CreateSections
                                         doc, typeId, w,
                                         $"W{w.Id.ValueToLong()}_F_Горизонт",
                                         res.Common.FW.Plan,
-                                        backClearance: 50.0);
+                                        totalZDepthMm: 50.0);
                                     if (v3 != null) { sheetViews.Add(v3); Utilits.TryApplyTemplate(v3, res.Common.FW.Plan.TemplateId); }
                                 }
 

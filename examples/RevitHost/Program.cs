@@ -15,6 +15,7 @@ namespace RevitHost
             var uiApp = new UIApplication(doc);
             uiApp.ActiveUIDocument.ActiveView = new View(doc, "План 1");
 
+            Run("001 Create Sections", new CreateSections.CreateSectionsCommand(), uiApp);
             Run("002 Назначить хосты DS", new Intersection.CheckDsOwnershipCommand(), uiApp);
         }
 
@@ -42,9 +43,18 @@ namespace RevitHost
 
         private static void Run(string name, IExternalCommand command, UIApplication uiApp)
         {
-            string message = string.Empty;
-            var result = command.Execute(new ExternalCommandData(uiApp), ref message, new ElementSet());
-            Console.WriteLine(name + ": " + result + (string.IsNullOrEmpty(message) ? string.Empty : " — " + message));
+            try
+            {
+                string message = string.Empty;
+                var result = command.Execute(new ExternalCommandData(uiApp), ref message, new ElementSet());
+                Console.WriteLine(name + ": " + result + (string.IsNullOrEmpty(message) ? string.Empty : " — " + message));
+            }
+            catch (System.IO.FileNotFoundException ex) when (ex.FileName != null && ex.FileName.StartsWith("Presentation"))
+            {
+                // A command whose Execute itself names a WPF window cannot even be compiled without the Windows
+                // desktop runtime, so it stops before its licence check.
+                Console.WriteLine(name + ": needs WPF, which this machine does not have (" + ex.FileName.Split(',')[0] + ")");
+            }
         }
     }
 }

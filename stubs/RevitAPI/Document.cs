@@ -142,6 +142,7 @@ namespace Autodesk.Revit.DB
 
         public IList<Element> ToElements() => _items.ToList();
         public ICollection<ElementId> ToElementIds() => _items.Select(e => e.Id).ToList();
+        public int GetElementCount() => _items.Count();
         public Element FirstElement() => _items.FirstOrDefault();
         public IEnumerator<Element> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

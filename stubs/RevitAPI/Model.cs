@@ -106,6 +106,7 @@ namespace Autodesk.Revit.DB
             _symbol = symbol;
             Location = new LocationPoint(point);
             StructuralType = symbol.Category.BuiltInCategory == BuiltInCategory.OST_StructuralColumns ? StructuralType.Column : StructuralType.NonStructural;
+            HandOrientation = XYZ.BasisX;
             SetPrism(Rectangle(point, XYZ.BasisX * (width / 2), XYZ.BasisY * (depth / 2)), new XYZ(0, 0, height));
         }
 
@@ -115,6 +116,7 @@ namespace Autodesk.Revit.DB
             _symbol = symbol;
             Location = new LocationCurve(line);
             StructuralType = StructuralType.Beam;
+            HandOrientation = line.Direction;
             var side = line.Direction.CrossProduct(XYZ.BasisZ).Normalize() * (width / 2);
             var a = line.GetEndPoint(0);
             var b = line.GetEndPoint(1);
@@ -122,6 +124,7 @@ namespace Autodesk.Revit.DB
         }
 
         public StructuralType StructuralType { get; }
+        public XYZ HandOrientation { get; }
         public FamilySymbol Symbol => _symbol;
         public override ElementId GetTypeId() => _symbol.Id;
 

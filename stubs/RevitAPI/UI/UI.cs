@@ -23,6 +23,7 @@ namespace Autodesk.Revit.UI
     {
         public UIApplication(Document document) { ActiveUIDocument = new UIDocument(document); }
         public UIDocument ActiveUIDocument { get; }
+        public Autodesk.Revit.ApplicationServices.Application Application { get; } = new Autodesk.Revit.ApplicationServices.Application();
         public IntPtr MainWindowHandle => IntPtr.Zero;
     }
 
