@@ -174,7 +174,7 @@ namespace LIRA_PathReinf
                         // For a vertical host the comparison uses Y against Z, so the "X" bucket
                         // there means the horizontal run along Y and the "Y" bucket means the
                         // vertical run; X extent is ignored, which suits walls running along Y.
-                        if (host.Kind == PatchKindHost.Горизонталь)
+                        if (host.Kind == HostKind.Slab)
                         {
                             // Для горизонталей: если dx >= dy, то X-направление, иначе Y-направление
                             if (dx >= dy)
@@ -195,7 +195,7 @@ namespace LIRA_PathReinf
                     else
                     {
                         // Анализ вершин
-                        if (host.Kind == PatchKindHost.Горизонталь)
+                        if (host.Kind == HostKind.Slab)
                         {
                             // Для горизонталей: ширина по X vs ширина по Y
                             double xMin, xMax, yMin, yMax;

@@ -30,7 +30,7 @@ namespace LIRA_PathReinf
 
             foreach (var pr in prs)
             {
-                var barLenParam = pr.get_Parameter(BuiltInParameter.REBAR_ANALYTICAL_LENGTH);
+                var barLenParam = pr.get_Parameter(BuiltInParameter.PATH_REIN_LENGTH_1);
                 // A missing bar length parameter gives 0, which later shrinks the covered band to
                 // the trajectory line itself.
                 double barLenFt = barLenParam?.AsDouble() ?? 0.0;
@@ -48,7 +48,7 @@ namespace LIRA_PathReinf
                 var tangent = (p1 - p0).Normalize();
                 var barsDir = tangent.CrossProduct(hostNormal).Normalize();
 
-                var hostIdParam = pr.get_Parameter(BuiltInParameter.REBAR_ELEM_HOST_ID_PARAM);
+                var hostIdParam = pr.get_Parameter(BuiltInParameter.HOST_ID_PARAM);
                 var hostId = hostIdParam?.AsElementId() ?? ElementId.InvalidElementId;
                 double trajHalf = 0.5 * line.Length;
 
@@ -213,7 +213,7 @@ namespace LIRA_PathReinf
         internal static XYZ GetHostPlaneNormal(Document doc, PathReinforcement pr)
         {
             var hostParam = pr.get_Parameter(
-                BuiltInParameter.REBAR_ELEM_HOST_ID_PARAM);
+                BuiltInParameter.HOST_ID_PARAM);
             var hostId = hostParam?.AsElementId() ?? ElementId.InvalidElementId;
 
             var host = (hostId != ElementId.InvalidElementId)
@@ -231,8 +231,8 @@ namespace LIRA_PathReinf
 
         /// <summary>
         /// A zone counts as covered only when every vertex lies inside the rectangle spanned by the
-        /// path: within half the trajectory length along it, and from minus the bar length up to
-        /// zero along the bar direction.
+        /// path: within half the trajectory length along it, and from zero up to the bar length
+        /// along the bar direction, the side PathReinPlacer grows the bars on.
         /// </summary>
         internal static bool IsCoveredByPR_NoAnch_Asym(
             Document doc,
@@ -262,8 +262,8 @@ namespace LIRA_PathReinf
                 u = u.Negate();
 
             double k = pr.TrajHalf;
-            double t1 = -pr.BarLenFt;
-            double t2 = 0.0;
+            double t1 = 0.0;
+            double t2 = pr.BarLenFt;
 
             foreach (var p in verts)
             {

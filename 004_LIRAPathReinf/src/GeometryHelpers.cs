@@ -72,11 +72,11 @@ namespace LIRA_PathReinf
         {
             HostKind kind =
                 (el.Category.Id.ValueToLong() == (long)BuiltInCategory.OST_Walls)
-                ? HostKind.Wall : HostKind.Floor;
+                ? HostKind.Wall : HostKind.Slab;
 
             double thkRVT = 0;
 
-            if (kind == HostKind.Floor)
+            if (kind == HostKind.Slab)
             {
                 double thFt = 0;
 
@@ -143,7 +143,7 @@ namespace LIRA_PathReinf
                 {
                     PlanarFace largest = null;
 
-                    if (kind == HostKind.Floor)
+                    if (kind == HostKind.Slab)
                     {
                         // For floors the outline is taken from the highest planar face, taken to
                         // be the top surface.

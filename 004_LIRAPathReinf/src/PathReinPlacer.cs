@@ -271,7 +271,7 @@ internal static class PathReinPlacer
 
 
 
-    private static double SumPrAreaForDs(
+    internal static double SumPrAreaForDs(
     Document doc,
     DsInfo d,
     List<LocalPrInfo> prInfos,
@@ -326,7 +326,7 @@ internal static class PathReinPlacer
 
 
 
-    private static List<LocalPrInfo> CollectExistingPrInfosOnActiveView(Document doc)
+    internal static List<LocalPrInfo> CollectExistingPrInfosOnActiveView(Document doc)
     {
         var view = doc.ActiveView;
         var result = new List<LocalPrInfo>();
@@ -391,7 +391,7 @@ internal static class PathReinPlacer
 
 
 
-    private static double BestPrAreaForDs(
+    internal static double BestPrAreaForDs(
     Document doc,
     DsInfo d,
     List<LocalPrInfo> prs,
@@ -741,7 +741,7 @@ internal static class PathReinPlacer
     /// Берём anchorage (мм) по диаметру из UI-таблицы:
     /// находим первый диаметр из VM.AddDiametersCsv, не меньший заданного, и возвращаем соответствующий номер из VM.AnchorageCsv.
     /// </summary>
-    private static int GetAnchorageForDiaFromUI(int diaMm)
+    internal static int GetAnchorageForDiaFromUI(int diaMm)
     {
         var vm = vmRef;
 
@@ -789,7 +789,7 @@ internal static class PathReinPlacer
     /// Строит центральную линию (Line.CreateBound) для патча:
     /// осевой куб, «доплытие», нормаль-упоры, направление barsDir и флаг flip.
     /// </summary>
-    private static Curve BuildCenterLineForPatch(
+    internal static Curve BuildCenterLineForPatch(
     Document doc,
     DsPatch patch,
     double s_ft,
@@ -828,7 +828,7 @@ internal static class PathReinPlacer
         bool sAlongXAtAll = (key.Direction == "X");
 
         // plane-стена/перекрытие
-        if (host.Kind == HostKind.Plane)
+        if (host.Kind == HostKind.Slab)
         {
             // Глобальные оси из страницы 2
             XYZ axGX = ProjectVectorOnPlane(axes?.X ?? XYZ.BasisX, plane);
@@ -1056,7 +1056,7 @@ internal static class PathReinPlacer
         double desiredTopCoverFt = UnitUtils.ConvertToInternalUnits(vm?.CoverTopMm ?? 25, UnitTypeId.Millimeters);
         double desiredBottomCoverFt = UnitUtils.ConvertToInternalUnits(vm?.CoverBottomMm ?? 25, UnitTypeId.Millimeters);
 
-        if (host.Kind == HostKind.Plane)
+        if (host.Kind == HostKind.Slab)
         {
             bool meshFirstAlongX = ((vm?.FirstMesh ?? "По X") == "По X");
             bool meshThirdAlongX = ((vm?.ThirdMesh ?? "По X") == "По X");
@@ -1122,7 +1122,7 @@ internal static class PathReinPlacer
         var barsDir = (pLocalUA - pLocalUS).Normalize();
 
         XYZ barsDir1;
-        if (host.Kind == HostKind.Plane)
+        if (host.Kind == HostKind.Slab)
             barsDir1 = barsDir.CrossProduct(plane.Normal).Normalize();
         else
             barsDir1 = plane.Normal.CrossProduct(barsDir).Normalize();
@@ -1166,7 +1166,7 @@ internal static class PathReinPlacer
         }
     }
 
-    private static string GetPartitionName(PatchKey key)
+    internal static string GetPartitionName(PatchKey key)
     {
         string levelStr = key.Level?.Contains("Верх") == true ? "верх" : "низ";
         string dirStr = key.Direction == "Y" ? "Y" : "X";
@@ -1238,7 +1238,7 @@ internal static class PathReinPlacer
 
 
     // парсинг CSV-списка целых из UI (отсортированный)
-    private static List<int> ParseCsvIntList(string csv)
+    internal static List<int> ParseCsvIntList(string csv)
     {
         var res = new List<int>();
         if (string.IsNullOrWhiteSpace(csv)) return res;
@@ -1248,7 +1248,7 @@ internal static class PathReinPlacer
         return res;
     }
 
-    private static int RoundUpToList(double valueMm, List<int> sortedListMm)
+    internal static int RoundUpToList(double valueMm, List<int> sortedListMm)
     {
         if (sortedListMm == null || sortedListMm.Count == 0) return (int)Math.Ceiling(valueMm);
         // The 1e-6 tolerance keeps values equal to a listed size from rounding up to the next one.
@@ -1301,7 +1301,7 @@ internal static class PathReinPlacer
     /// </summary>
     public static void SetVm(UiState vm) => vmRef = vm;
 
-    private class LocalPrInfo
+    internal class LocalPrInfo
     {
         public ElementId Id;        // id существующей ЗС
         public Line Traj;      // её траектория (ось)

@@ -296,7 +296,7 @@ namespace LIRA_PathReinf
 
             foreach (var pr in inView)
             {
-                double barLenFt = pr.get_Parameter(BuiltInParameter.STRUCTURAL_REBAR_SYSTEM_LENGTH)?.AsDouble() ?? 0.0;
+                double barLenFt = pr.get_Parameter(BuiltInParameter.PATH_REIN_LENGTH_1)?.AsDouble() ?? 0.0;
                 var traj = ExtractPathLinePreferNonBar(doc, pr, barLenFt, axes, dirSel);
                 if (traj == null) continue;
 
@@ -310,7 +310,7 @@ namespace LIRA_PathReinf
                 // the bars run. N comes from the host, or from the view direction as a fallback.
                 var W = T.CrossProduct(N).Normalize();
 
-                var hostId = pr.get_Parameter(BuiltInParameter.PATH_REIN_WP_REBAR_HOST)?.AsElementId() ?? ElementId.InvalidElementId;
+                var hostId = pr.get_Parameter(BuiltInParameter.HOST_ID_PARAM)?.AsElementId() ?? ElementId.InvalidElementId;
 
                 // Определяем сторону стержней по фактическому набору (если найден)
                 int sideSign = -1;
@@ -651,7 +651,7 @@ namespace LIRA_PathReinf
         // --- нормаль поверхности хоста ---
         private static XYZ GetHostPlaneNormal(Document doc, PathReinforcement pr)
         {
-            var hostId = pr.get_Parameter(BuiltInParameter.PATH_REIN_WP_REBAR_HOST)?.AsElementId()
+            var hostId = pr.get_Parameter(BuiltInParameter.HOST_ID_PARAM)?.AsElementId()
                          ?? ElementId.InvalidElementId;
 
             Element host = (hostId != ElementId.InvalidElementId) ? doc.GetElement(hostId) : null;
@@ -680,7 +680,7 @@ namespace LIRA_PathReinf
                     return (int)Math.Round(UnitUtils.ConvertFromInternalUnits(p2.AsDouble(), UnitTypeId.Millimeters));
             }
 
-            string type = pr.get_Parameter(BuiltInParameter.RBS_REBAR_SYSTEM_ARRAY_TYPE_PARAM)?.AsString();
+            string type = pr.get_Parameter(BuiltInParameter.PATH_REIN_TYPE_1)?.AsString();
             if (!string.IsNullOrWhiteSpace(type))
             {
                 // A diameter marked with a symbol is tried first, so "Ø12" gives 12. The fallback
@@ -701,7 +701,7 @@ namespace LIRA_PathReinf
         // --- шаг ДОПа (мм) ---
         private static int GetSpacingMm(PathReinforcement pr)
         {
-            var p = pr.get_Parameter(BuiltInParameter.RBS_REBAR_SYSTEM_SPACING_PARAM);
+            var p = pr.get_Parameter(BuiltInParameter.PATH_REIN_SPACING);
             if (p != null && p.StorageType == StorageType.Double)
                 return (int)Math.Round(UnitUtils.ConvertFromInternalUnits(p.AsDouble(), UnitTypeId.Millimeters));
             // 200 mm is assumed when the spacing parameter is missing or not a length.

@@ -17,6 +17,7 @@ namespace RevitHost
 
             Run("001 Create Sections", new CreateSections.CreateSectionsCommand(), uiApp);
             Run("002 Назначить хосты DS", new Intersection.CheckDsOwnershipCommand(), uiApp);
+            Run("004 Доп армирование по траектории", new LIRA_PathReinf.Commands.RunUiCommand(), uiApp);
         }
 
         /// <summary>A level, a wall on it, a slab over it and a DirectShape on the slab.</summary>

@@ -32,6 +32,7 @@ namespace Autodesk.Revit.Exceptions
     /// <summary>Thrown when the user cancels a pick (Esc).</summary>
     public class OperationCanceledException : ApplicationException
     {
+        public OperationCanceledException() : base("The user aborted the pick operation.") { }
         public OperationCanceledException(string message) : base(message) { }
     }
 

@@ -30,6 +30,9 @@ namespace Autodesk.Revit.DB
 
         public void Regenerate() { }
 
+        /// <summary>The stand-in keeps no default types, so there is none for any group.</summary>
+        public ElementId GetDefaultElementTypeId(ElementTypeGroup defaultTypeId) => ElementId.InvalidElementId;
+
         public ICollection<ElementId> Delete(ElementId elementId)
         {
             EnsureModifiable();
@@ -58,6 +61,8 @@ namespace Autodesk.Revit.DB
         /// <summary>Remembers how to undo a change made in the open transaction; outside one there is nothing to undo.</summary>
         internal void OnRollBack(Action undo) => OpenTransaction?.Undo.Add(undo);
     }
+
+    public enum ElementTypeGroup { PathReinforcementType = 42 }
 
     public enum TransactionStatus { Uninitialized, Started, RolledBack, Committed, Pending, Error, Proceed }
 

@@ -63,15 +63,43 @@ namespace Autodesk.Revit.DB
         public XYZ Orientation { get; }
     }
 
-    /// <summary>A slab: its outline at the top and its thickness downwards.</summary>
+    /// <summary>A slab: its outline at the top and its thickness downwards; its type has one layer of that thickness.</summary>
     public class Floor : HostObject
     {
         public Floor(Document document, IList<XYZ> topOutline, double thickness)
             : base(document, BuiltInCategory.OST_Floors, "Перекрытие " + thickness * 304.8)
         {
+            FloorType = new FloorType(document, Name, thickness);
             AddBuiltIn(BuiltInParameter.FLOOR_ATTR_THICKNESS_PARAM, "Толщина", StorageType.Double, thickness, readOnly: true);
             SetPrism(topOutline, new XYZ(0, 0, -thickness));
         }
+
+        public FloorType FloorType { get; }
+    }
+
+    public class FloorType : ElementType
+    {
+        private readonly CompoundStructure _structure;
+
+        internal FloorType(Document document, string name, double thickness) : base(document, BuiltInCategory.OST_Floors, name)
+        {
+            _structure = new CompoundStructure(thickness);
+        }
+
+        public CompoundStructure GetCompoundStructure() => _structure;
+    }
+
+    public class CompoundStructure
+    {
+        private readonly double _width;
+        internal CompoundStructure(double width) { _width = width; }
+        public double GetWidth() => _width;
+    }
+
+    public class CurveElement : Element
+    {
+        private CurveElement(Document document, Curve curve) : base(document, BuiltInCategory.INVALID) { GeometryCurve = curve; }
+        public Curve GeometryCurve { get; }
     }
 
     public class FamilySymbol : ElementType

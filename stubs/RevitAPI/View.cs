@@ -15,7 +15,7 @@ namespace Autodesk.Revit.DB
     /// A view: its kind, frame (crop box), template and the elements hidden in it. Names are unique among views
     /// of one kind, as in Revit.
     /// </summary>
-    public class View : Element
+    public partial class View : Element
     {
         internal readonly HashSet<ElementId> HiddenIds = new HashSet<ElementId>();
         private ElementId _templateId = ElementId.InvalidElementId;

@@ -124,14 +124,14 @@ namespace LIRA_PathReinf.UI
             // The clicked point is snapped to the nearest edge, so the axis runs between edge
             // points rather than raw face points.
             if (!TryGetNearestEdgeAndPoint(doc, el1, pickPt, out var edge1, out var P0))
-                throw new OperationCanceledException();
+                throw new Autodesk.Revit.Exceptions.OperationCanceledException();
 
             // 2) Кликаем по ребру второй (можно той же) плиты → берём точку направления
             var r2 = sel.PickObject(ObjectType.PointOnElement, filter, promptDir);
             var el2 = doc.GetElement(r2.ElementId);
             var pickPt2 = r2.GlobalPoint;
             if (!TryGetNearestEdgeAndPoint(doc, el2, pickPt2, out var edge2, out var P1))
-                throw new OperationCanceledException();
+                throw new Autodesk.Revit.Exceptions.OperationCanceledException();
 
             // Вектор направления
             var dir = (P1 - P0);
@@ -156,7 +156,7 @@ namespace LIRA_PathReinf.UI
             // Cancellation is reported the same way as Esc, so callers treat a degenerate axis
             // like an aborted pick.
             if (dir.GetLength() < 1e-9)
-                throw new OperationCanceledException(); // вырожденно — пользователь кликнул "в пустоту"
+                throw new Autodesk.Revit.Exceptions.OperationCanceledException(); // вырожденно — пользователь кликнул "в пустоту"
 
             return dir.Normalize();
         }

@@ -7,6 +7,9 @@ namespace Autodesk.Revit.UI.Selection
 {
     public enum ObjectType { Nothing = 0, Element = 1, PointOnElement = 2, Edge = 3, Face = 4 }
 
+    [System.Flags]
+    public enum ObjectSnapTypes { None = 0, Endpoints = 1 }
+
     public interface ISelectionFilter
     {
         bool AllowElement(Element elem);
@@ -37,6 +40,8 @@ namespace Autodesk.Revit.UI.Selection
         /// <summary>The queued references that the filter allows.</summary>
         public IList<Reference> PickObjects(ObjectType objectType, ISelectionFilter selectionFilter, string statusPrompt) =>
             ((IEnumerable<Reference>)Next()).Where(r => selectionFilter == null || selectionFilter.AllowElement(_document.GetElement(r.ElementId))).ToList();
+
+        public XYZ PickPoint(ObjectSnapTypes snapSettings, string statusPrompt) => (XYZ)Next();
 
         private object Next()
         {

@@ -21,7 +21,14 @@ namespace Autodesk.Revit.UI
     /// <summary>A Revit session with one open document.</summary>
     public class UIApplication
     {
-        public UIApplication(Document document) { ActiveUIDocument = new UIDocument(document); }
+        public UIApplication(Document document)
+        {
+            ActiveUIDocument = new UIDocument(document);
+            Session = this;
+        }
+
+        /// <summary>The session made last; external events run with it.</summary>
+        internal static UIApplication Session { get; private set; }
         public UIDocument ActiveUIDocument { get; }
         public Autodesk.Revit.ApplicationServices.Application Application { get; } = new Autodesk.Revit.ApplicationServices.Application();
         public IntPtr MainWindowHandle => IntPtr.Zero;
