@@ -15,9 +15,14 @@ namespace RevitHost
             var uiApp = new UIApplication(doc);
             uiApp.ActiveUIDocument.ActiveView = new View(doc, "План 1");
 
+            // Revit starts the add-ins' Apps first; the loader hands each its context, and none is here.
+            var ribbon = new UIControlledApplication();
+            Console.WriteLine("005 App.OnStartup: " + new LiraResultsViewer.App().OnStartup(ribbon, null));
+
             Run("001 Create Sections", new CreateSections.CreateSectionsCommand(), uiApp);
             Run("002 Назначить хосты DS", new Intersection.CheckDsOwnershipCommand(), uiApp);
             Run("004 Доп армирование по траектории", new LIRA_PathReinf.Commands.RunUiCommand(), uiApp);
+            Run("005 Просмотр результатов", new LiraResultsViewer.ShowPaneCommand(), uiApp);
         }
 
         /// <summary>A level, a wall on it, a slab over it and a DirectShape on the slab.</summary>

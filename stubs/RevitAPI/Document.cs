@@ -66,7 +66,7 @@ namespace Autodesk.Revit.DB
 
     public enum TransactionStatus { Uninitialized, Started, RolledBack, Committed, Pending, Error, Proceed }
 
-    public class Transaction : IDisposable
+    public partial class Transaction : IDisposable
     {
         private readonly Document _document;
         internal readonly List<Action> Undo = new List<Action>();
@@ -92,6 +92,7 @@ namespace Autodesk.Revit.DB
         {
             if (_status != TransactionStatus.Started)
                 throw new Autodesk.Revit.Exceptions.InvalidOperationException("The transaction has not been started.");
+            _failureOptions.Preprocessor?.PreprocessFailures(new FailuresAccessor());
             Close();
             return _status = TransactionStatus.Committed;
         }

@@ -242,6 +242,7 @@ namespace Autodesk.Revit.DB
 
         public override IList<XYZ> Tessellate() => new List<XYZ> { _p0, _p1 };
         public override Curve CreateTransformed(Transform transform) => new Line(transform.OfPoint(_p0), transform.OfPoint(_p1)) { Reference = Reference };
+        internal Line WithReference(Reference reference) => new Line(_p0, _p1) { Reference = reference };
     }
 
     public class PolyLine : GeometryObject

@@ -73,6 +73,23 @@ namespace Autodesk.Revit.DB.Structure
         }
     }
 
+    /// <summary>A set of straight bars (the stand-in's way to make one is its constructor); each bar is a line with its own reference.</summary>
+    public class Rebar : Element
+    {
+        private readonly List<Line> _bars;
+
+        public Rebar(Document document, IList<Line> bars, ElementId shapeId = null) : base(document, BuiltInCategory.OST_Rebar, "Арматура")
+        {
+            _bars = bars.ToList();
+            AddBuiltIn(BuiltInParameter.REBAR_SHAPE, "Форма", StorageType.ElementId, shapeId ?? ElementId.InvalidElementId);
+        }
+
+        public int Quantity => _bars.Count;
+
+        public override GeometryElement get_Geometry(Options options) =>
+            new GeometryElement(_bars.Select((b, i) => (GeometryObject)b.WithReference(new Reference(Id, Id.Value + ":bar" + i + ":LINEAR"))));
+    }
+
     /// <summary>The bars of a path reinforcement, as one element.</summary>
     public class RebarInSystem : Element
     {
@@ -90,10 +107,6 @@ namespace Autodesk.Revit.DB.Structure
         public int Quantity => _system.Bars().Count;
 
         public override GeometryElement get_Geometry(Options options) =>
-            new GeometryElement(_system.Bars().Select((b, i) =>
-            {
-                b.Reference = new Reference(Id, Id.Value + ":bar" + i + ":LINEAR");
-                return (GeometryObject)b;
-            }));
+            new GeometryElement(_system.Bars().Select((b, i) => (GeometryObject)b.WithReference(new Reference(Id, Id.Value + ":bar" + i + ":LINEAR"))));
     }
 }

@@ -70,7 +70,7 @@ namespace QuaviBex.Tests
         private static Assembly FreshAssembly() =>
             AssemblyBuilder.DefineDynamicAssembly(new AssemblyName("Plugin" + Guid.NewGuid().ToString("N")), AssemblyBuilderAccess.Run);
 
-        private sealed class TestContext : IPluginRuntimeContext
+        internal sealed class TestContext : IPluginRuntimeContext
         {
             public TestContext(string pluginId, IQuaviBexHost host) { PluginId = pluginId; Host = host; }
             public string PluginId { get; }

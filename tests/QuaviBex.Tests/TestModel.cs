@@ -39,13 +39,14 @@ namespace QuaviBex.Tests
             });
         }
 
-        /// <summary>A project parameter bound to one category, made as Revit makes it: from a shared parameter file.</summary>
-        public static void BindProjectParameter(Document doc, string name, ForgeTypeId spec, BuiltInCategory category)
+        /// <summary>A project parameter bound to categories, made as Revit makes it: from a shared parameter file.</summary>
+        public static void BindProjectParameter(Document doc, string name, ForgeTypeId spec, params BuiltInCategory[] boundTo)
         {
             var app = new Autodesk.Revit.ApplicationServices.Application { SharedParametersFilename = Path.GetTempFileName() };
             var definition = app.OpenSharedParameterFile().Groups.Create("Tests").Definitions.Create(new ExternalDefinitionCreationOptions(name, spec));
             var categories = app.Create.NewCategorySet();
-            categories.Insert(Category.GetCategory(doc, category));
+            foreach (var category in boundTo)
+                categories.Insert(Category.GetCategory(doc, category));
             InTransaction(doc, () => doc.ParameterBindings.Insert(definition, app.Create.NewInstanceBinding(categories), GroupTypeId.Data));
         }
 

@@ -19,7 +19,7 @@ namespace Autodesk.Revit.UI
     }
 
     /// <summary>A Revit session with one open document.</summary>
-    public class UIApplication
+    public partial class UIApplication
     {
         public UIApplication(Document document)
         {

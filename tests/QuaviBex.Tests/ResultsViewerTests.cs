@@ -1,0 +1,106 @@
+using System.Linq;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Structure;
+using Autodesk.Revit.UI;
+using LiraResultsViewer;
+using Xunit;
+
+namespace QuaviBex.Tests
+{
+    public class ResultsViewerTests
+    {
+        private const string Param = "Lira.AS1.Полная";
+
+        private readonly Document _doc = new Document();
+        private readonly View _view;
+        private readonly UIApplication _uiApp;
+
+        public ResultsViewerTests()
+        {
+            _uiApp = new UIApplication(_doc);
+            _view = new View(_doc, "План");
+            _uiApp.ActiveUIDocument.ActiveView = _view;
+            TestModel.BindProjectParameter(_doc, Param, SpecTypeId.Number, BuiltInCategory.OST_Entourage, BuiltInCategory.OST_Rebar);
+        }
+
+        [Fact]
+        public void Hide_by_row_hides_the_entourage_whose_value_lies_in_the_half_open_range()
+        {
+            var symbol = new FamilySymbol(_doc, BuiltInCategory.OST_Entourage, "Антураж", "Точка");
+            var items = new[] { 1.0, 1.5, 2.0, 2.5, 3.0 }.Select(v => Entourage(symbol, v)).ToList();
+            var rebarInRange = Bar(2.0);
+
+            new HideByRowHandler { ParamName = Param, LowerBound = 1.5, UpperBound = 2.5 }.Execute(_uiApp);
+
+            Assert.Equal(new[] { false, false, true, true, false }, items.Select(e => e.IsHidden(_view)));
+            Assert.False(rebarInRange.IsHidden(_view));
+        }
+
+        [Fact]
+        public void Show_by_row_unhides_the_rebar_in_its_range_even_when_hidden_in_the_view()
+        {
+            var bars = new[] { 1.0, 2.0, 3.0 }.Select(v => Bar(v)).ToList();
+            TestModel.InTransaction(_doc, () => _view.HideElements(bars.Select(b => b.Id).ToList()));
+
+            new ShowByRowHandler { ParamName = Param, LowerBound = 1.0, UpperBound = 2.0 }.Execute(_uiApp);
+
+            Assert.Equal(new[] { true, false, true }, bars.Select(b => b.IsHidden(_view)));
+        }
+
+        [Fact]
+        public void Clear_resets_the_overrides_of_the_rebar_in_the_view()
+        {
+            var bar = Bar(2.0);
+            var fill = new FillPatternElement(_doc, "Сплошная заливка", isSolidFill: true);
+            TestModel.InTransaction(_doc, () => _view.SetElementOverrides(bar.Id,
+                new OverrideGraphicSettings().SetSurfaceForegroundPatternId(fill.Id).SetSurfaceForegroundPatternColor(new Color(255, 0, 0))));
+
+            new ClearOverridesHandler().Execute(_uiApp);
+
+            var ogs = _view.GetElementOverrides(bar.Id);
+            Assert.Null(ogs.SurfaceForegroundPatternColor);
+            Assert.Equal(ElementId.InvalidElementId, ogs.SurfaceForegroundPatternId);
+        }
+
+        [Fact]
+        public void App_refuses_to_start_without_a_context_or_without_access()
+        {
+            var app = new App();
+
+            Assert.Equal(Result.Failed, app.OnStartup(new UIControlledApplication(), null));
+            Assert.Equal(Result.Failed, app.OnStartup(new UIControlledApplication(),
+                new AbstractionsTests.TestContext("results", new AbstractionsTests.TestHost(new AbstractionsTests.TestLicense { AllowsPluginExecution = true }))));
+            Assert.Throws<Autodesk.Revit.Exceptions.ArgumentException>(() => _uiApp.GetDockablePane(App.PaneId));
+        }
+
+        [Fact]
+        public void Scale_term_area_and_parameter_reading()
+        {
+            TestModel.BindProjectParameter(_doc, "Lira.AS2.Прочность", SpecTypeId.String.Text, BuiltInCategory.OST_Entourage);
+            var symbol = new FamilySymbol(_doc, BuiltInCategory.OST_Entourage, "Антураж", "Точка");
+            var e = Entourage(symbol, 1.0);
+
+            Assert.Equal(5.655, new ScaleTerm { S = 200, D = 12 }.AreaCm2PerM, 3);
+            Assert.Null(HideByRowHandler.GetDoubleParameter(e, "Lira.AS2.Прочность"));
+            Assert.Null(HideByRowHandler.GetDoubleParameter(e, "Нет такого"));
+            TestModel.InTransaction(_doc, () => e.LookupParameter("Lira.AS2.Прочность").Set("2.75"));
+            Assert.Equal(2.75, HideByRowHandler.GetDoubleParameter(e, "Lira.AS2.Прочность"));
+            TestModel.InTransaction(_doc, () => e.LookupParameter("Lira.AS2.Прочность").Set("н/д"));
+            Assert.Null(HideByRowHandler.GetDoubleParameter(e, "Lira.AS2.Прочность"));
+        }
+
+        private FamilyInstance Entourage(FamilySymbol symbol, double value)
+        {
+            var e = new FamilyInstance(_doc, symbol, XYZ.Zero, 1, 1, 1);
+            TestModel.InTransaction(_doc, () => e.LookupParameter(Param).Set(value));
+            return e;
+        }
+
+        private Rebar Bar(double value)
+        {
+            var bar = new Rebar(_doc, new[] { Line.CreateBound(XYZ.Zero, new XYZ(5, 0, 0)) });
+            TestModel.InTransaction(_doc, () => bar.LookupParameter(Param).Set(value));
+            return bar;
+        }
+    }
+}
