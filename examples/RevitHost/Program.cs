@@ -23,6 +23,7 @@ namespace RevitHost
             Run("002 Назначить хосты DS", new Intersection.CheckDsOwnershipCommand(), uiApp);
             Run("004 Доп армирование по траектории", new LIRA_PathReinf.Commands.RunUiCommand(), uiApp);
             Run("005 Просмотр результатов", new LiraResultsViewer.ShowPaneCommand(), uiApp);
+            Run("006 DirectShape из CSV", new RevitDirectShape.ShowWindowCommand(), uiApp);
         }
 
         /// <summary>A level, a wall on it, a slab over it and a DirectShape on the slab.</summary>

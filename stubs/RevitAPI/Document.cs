@@ -7,7 +7,7 @@ using System.Linq;
 namespace Autodesk.Revit.DB
 {
     /// <summary>An in-memory model: its elements, categories, project parameter bindings and open transaction.</summary>
-    public class Document
+    public partial class Document
     {
         private readonly Dictionary<long, Element> _elements = new Dictionary<long, Element>();
         private long _nextId = 100000;
