@@ -3,6 +3,7 @@ using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using QuaviBex.Abstractions;
+using QuaviBex.RevitCommon;
 
 namespace UserCabinet
 {
@@ -21,7 +22,7 @@ namespace UserCabinet
             {
                 message = error;
                 TaskDialog.Show(
-                    UserCabinetVersionInfo.FormatWindowTitle("Личный кабинет", typeof(ShowPaneCommand).Assembly),
+                    PluginVersionInfo.FormatWindowTitle("Личный кабинет", typeof(ShowPaneCommand).Assembly),
                     error);
                 // A denied access returns Cancelled, not Failed, after the reason has already been
                 // shown in a dialog.
@@ -37,7 +38,7 @@ namespace UserCabinet
             {
                 message = ex.Message;
                 TaskDialog.Show(
-                    UserCabinetVersionInfo.FormatWindowTitle("Личный кабинет", typeof(ShowPaneCommand).Assembly),
+                    PluginVersionInfo.FormatWindowTitle("Личный кабинет", typeof(ShowPaneCommand).Assembly),
                     "Не удалось открыть окно личного кабинета.\n\n" + ex.Message);
                 return Result.Failed;
             }

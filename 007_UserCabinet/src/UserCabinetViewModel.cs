@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.Windows;
+using QuaviBex.RevitCommon;
 
 namespace UserCabinet
 {
@@ -122,7 +123,7 @@ namespace UserCabinet
             // Dates are formatted with ru-RU month names regardless of the user's culture.
             var culture = CultureInfo.GetCultureInfo("ru-RU");
             var manifest = UserCabinetManifestLoader.Load();
-            var versionInfo = UserCabinetVersionInfo.Get(typeof(UserCabinetControl).Assembly);
+            var versionInfo = PluginVersionInfo.Get(typeof(UserCabinetControl).Assembly);
             // After activation the snapshot is built from the fresh result, so the window does not
             // depend on re-reading files just written.
             var snapshot = activationResult == null
@@ -130,7 +131,7 @@ namespace UserCabinet
                 : RuntimeSnapshot.Load(activationResult);
 
             return new UserCabinetViewModel(
-                UserCabinetVersionInfo.FormatWindowTitle("Личный кабинет QuaviBex", typeof(UserCabinetControl).Assembly),
+                PluginVersionInfo.FormatWindowTitle("Личный кабинет QuaviBex", typeof(UserCabinetControl).Assembly),
                 "Версия сборки: " + versionInfo.DisplayVersion,
                 snapshot.BadgeText,
                 snapshot.LicenseName,

@@ -17,13 +17,15 @@ namespace RevitHost
 
             // Revit starts the add-ins' Apps first; the loader hands each its context, and none is here.
             var ribbon = new UIControlledApplication();
-            Console.WriteLine("005 App.OnStartup: " + new LiraResultsViewer.App().OnStartup(ribbon, null));
+            Start("005 App.OnStartup", () => new LiraResultsViewer.App().OnStartup(ribbon, null));
+            Start("007 App.OnStartup", () => new UserCabinet.App().OnStartup(ribbon, null));
 
             Run("001 Create Sections", new CreateSections.CreateSectionsCommand(), uiApp);
             Run("002 Назначить хосты DS", new Intersection.CheckDsOwnershipCommand(), uiApp);
             Run("004 Доп армирование по траектории", new LIRA_PathReinf.Commands.RunUiCommand(), uiApp);
             Run("005 Просмотр результатов", new LiraResultsViewer.ShowPaneCommand(), uiApp);
             Run("006 DirectShape из CSV", new RevitDirectShape.ShowWindowCommand(), uiApp);
+            Run("007 Личный кабинет", new UserCabinet.ShowPaneCommand(), uiApp);
         }
 
         /// <summary>A level, a wall on it, a slab over it and a DirectShape on the slab.</summary>
@@ -50,16 +52,24 @@ namespace RevitHost
 
         private static void Run(string name, IExternalCommand command, UIApplication uiApp)
         {
-            try
+            Start(name, () =>
             {
                 string message = string.Empty;
                 var result = command.Execute(new ExternalCommandData(uiApp), ref message, new ElementSet());
-                Console.WriteLine(name + ": " + result + (string.IsNullOrEmpty(message) ? string.Empty : " — " + message));
+                return result + (string.IsNullOrEmpty(message) ? string.Empty : " — " + message);
+            });
+        }
+
+        private static void Start(string name, Func<object> start)
+        {
+            try
+            {
+                Console.WriteLine(name + ": " + start());
             }
             catch (System.IO.FileNotFoundException ex) when (ex.FileName != null && ex.FileName.StartsWith("Presentation"))
             {
-                // A command whose Execute itself names a WPF window cannot even be compiled without the Windows
-                // desktop runtime, so it stops before its licence check.
+                // A method that itself names a WPF type cannot even be compiled without the Windows desktop
+                // runtime, so it stops before its licence check.
                 Console.WriteLine(name + ": needs WPF, which this machine does not have (" + ex.FileName.Split(',')[0] + ")");
             }
         }
