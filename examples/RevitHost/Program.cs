@@ -26,6 +26,7 @@ namespace RevitHost
             Run("005 Просмотр результатов", new LiraResultsViewer.ShowPaneCommand(), uiApp);
             Run("006 DirectShape из CSV", new RevitDirectShape.ShowWindowCommand(), uiApp);
             Run("007 Личный кабинет", new UserCabinet.ShowPaneCommand(), uiApp);
+            Run("008 View Design", new QuaviBex.Dimensions.Command(), uiApp);
         }
 
         /// <summary>A level, a wall on it, a slab over it and a DirectShape on the slab.</summary>

@@ -6,7 +6,7 @@ using Autodesk.Revit.DB;
 namespace Autodesk.Revit.Creation
 {
     /// <summary>The document's creation calls.</summary>
-    public class Document
+    public partial class Document
     {
         private readonly Autodesk.Revit.DB.Document _document;
 

@@ -151,6 +151,16 @@ namespace Autodesk.Revit.DB
             SetPrism(new[] { a - side, b - side, b + side, a + side }, new XYZ(0, 0, -height));
         }
 
+        /// <summary>A line-based detail item drawn in one view.</summary>
+        internal FamilyInstance(Document document, FamilySymbol symbol, Line line, View view)
+            : base(document, symbol.Category.BuiltInCategory, symbol.Name)
+        {
+            _symbol = symbol;
+            Location = new LocationCurve(line);
+            OwnerViewId = view.Id;
+            HandOrientation = line.Direction;
+        }
+
         public StructuralType StructuralType { get; }
         public XYZ HandOrientation { get; }
         public FamilySymbol Symbol => _symbol;

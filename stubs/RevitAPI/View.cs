@@ -33,6 +33,7 @@ namespace Autodesk.Revit.DB
         public bool IsTemplate { get; set; }
         public virtual bool CanBePrinted => !IsTemplate && ViewType != ViewType.ProjectBrowser && ViewType != ViewType.SystemBrowser;
         public int Scale { get; set; } = 50;
+        public ViewDetailLevel DetailLevel { get; set; } = ViewDetailLevel.Fine;
         public BoundingBoxXYZ CropBox { get; set; } = new BoundingBoxXYZ();
         public bool CropBoxActive { get; set; }
         public XYZ ViewDirection => CropBox.Transform.BasisZ;
