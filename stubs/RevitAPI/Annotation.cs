@@ -101,12 +101,9 @@ namespace Autodesk.Revit.DB
         private IndependentTag(Document document, View view, Reference reference, XYZ point, ElementId typeId)
             : base(document, BuiltInCategory.INVALID, view, typeId)
         {
-            TaggedElementId = reference.ElementId;
-            TagHeadPosition = point;
+            Location = new LocationPoint(point);
         }
 
-        public ElementId TaggedElementId { get; }
-        public XYZ TagHeadPosition { get; }
         public bool HasLeader { get; set; }
         public LeaderEndCondition LeaderEndCondition { get; set; }
 
@@ -118,7 +115,7 @@ namespace Autodesk.Revit.DB
             if (!(document.GetElement(ownerDBViewId) is View view) || element == null || element.Category == null)
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The reference cannot be tagged in this view.");
             var tagCategory = element.Category.BuiltInCategory == BuiltInCategory.OST_Rebar ? BuiltInCategory.OST_RebarTags : BuiltInCategory.INVALID;
-            var tagType = new FilteredElementCollector(document).OfCategory(tagCategory).OfClass(typeof(FamilySymbol)).FirstElement()
+            var tagType = new FilteredElementCollector(document).OfCategory(tagCategory).OfClass(typeof(FamilySymbol)).FirstOrDefault()
                 ?? throw new Autodesk.Revit.Exceptions.InvalidOperationException("No tag type is loaded for the element's category.");
             return new IndependentTag(document, view, referenceToTag, point, tagType.Id) { HasLeader = addLeader };
         }
@@ -157,7 +154,7 @@ namespace Autodesk.Revit.Creation
             _document.EnsureModifiable();
             if (!(_document.GetElement(reference?.ElementId)?.GetGeometryObjectFromReference(reference) is PlanarFace))
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The reference is not a face.");
-            var type = new FilteredElementCollector(_document).OfClass(typeof(SpotDimensionType)).FirstElement();
+            var type = new FilteredElementCollector(_document).OfClass(typeof(SpotDimensionType)).FirstOrDefault();
             return new SpotDimension(_document, view, reference, origin, type?.Id);
         }
 

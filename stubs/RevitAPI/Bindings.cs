@@ -14,8 +14,6 @@ namespace Autodesk.Revit.DB
 
         internal BindingMap(Document document) { _document = document; }
 
-        public int Size => _entries.Count;
-
         public Binding this[Definition key] => _entries.FirstOrDefault(e => e.Key.Equals(key)).Value;
 
         public bool Contains(Definition key) => _entries.Any(e => e.Key.Equals(key));
@@ -87,7 +85,6 @@ namespace Autodesk.Revit.DB
         internal DefinitionBindingMapIterator(List<KeyValuePair<Definition, Binding>> entries) { _entries = entries; }
 
         public bool MoveNext() => ++_index < _entries.Count;
-        public void Reset() => _index = -1;
         public Definition Key => _entries[_index].Key;
         public object Current => _entries[_index].Value;
     }
@@ -110,7 +107,6 @@ namespace Autodesk.Revit.DB
     public class CategorySet : IEnumerable
     {
         private readonly List<Category> _items = new List<Category>();
-        public int Size => _items.Count;
         public bool Insert(Category item)
         {
             if (Contains(item)) return false;

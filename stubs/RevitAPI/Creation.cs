@@ -39,15 +39,11 @@ namespace Autodesk.Revit.DB
 
     public class Group : Element
     {
-        private readonly List<ElementId> _members;
-
         internal Group(Document document, GroupType type, ICollection<ElementId> members) : base(document, BuiltInCategory.INVALID, type.Name)
         {
             GroupType = type;
-            _members = members.ToList();
         }
 
         public GroupType GroupType { get; }
-        public IList<ElementId> GetMemberIds() => _members.ToList();
     }
 }

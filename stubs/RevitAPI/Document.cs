@@ -23,7 +23,6 @@ namespace Autodesk.Revit.DB
         public string Title { get; }
         public BindingMap ParameterBindings { get; }
         public View ActiveView { get; internal set; }
-        public bool IsModifiable => OpenTransaction != null;
 
         public Element GetElement(ElementId id) => id != null && _elements.TryGetValue(id.Value, out var e) ? e : null;
         public Element GetElement(Reference reference) => reference == null ? null : GetElement(reference.ElementId);
@@ -106,9 +105,6 @@ namespace Autodesk.Revit.DB
             return _status = TransactionStatus.RolledBack;
         }
 
-        public TransactionStatus GetStatus() => _status;
-        public bool HasStarted() => _status == TransactionStatus.Started;
-
         public void Dispose()
         {
             if (_status == TransactionStatus.Started) RollBack();
@@ -141,15 +137,11 @@ namespace Autodesk.Revit.DB
 
         public FilteredElementCollector OfClass(Type type) => Where(type.IsInstanceOfType);
         public FilteredElementCollector OfCategory(BuiltInCategory category) => Where(e => e.Category?.BuiltInCategory == category);
-        public FilteredElementCollector OfCategoryId(ElementId categoryId) => Where(e => e.Category?.Id == categoryId);
         public FilteredElementCollector WhereElementIsNotElementType() => Where(e => !(e is ElementType));
-        public FilteredElementCollector WhereElementIsElementType() => Where(e => e is ElementType);
         public FilteredElementCollector WherePasses(ElementFilter filter) => Where(filter.PassesFilter);
 
         public IList<Element> ToElements() => _items.ToList();
-        public ICollection<ElementId> ToElementIds() => _items.Select(e => e.Id).ToList();
         public int GetElementCount() => _items.Count();
-        public Element FirstElement() => _items.FirstOrDefault();
         public IEnumerator<Element> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 
@@ -170,13 +162,6 @@ namespace Autodesk.Revit.DB
         private readonly Type _type;
         public ElementClassFilter(Type type) { _type = type; }
         public override bool PassesFilter(Element element) => _type.IsInstanceOfType(element);
-    }
-
-    public class ElementCategoryFilter : ElementFilter
-    {
-        private readonly BuiltInCategory _category;
-        public ElementCategoryFilter(BuiltInCategory category) { _category = category; }
-        public override bool PassesFilter(Element element) => element.Category?.BuiltInCategory == _category;
     }
 
     public class ElementMulticategoryFilter : ElementFilter

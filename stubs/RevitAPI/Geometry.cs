@@ -23,8 +23,6 @@ namespace Autodesk.Revit.DB
         public static XYZ BasisY => new XYZ(0, 1, 0);
         public static XYZ BasisZ => new XYZ(0, 0, 1);
 
-        public double this[int index] => index == 0 ? X : index == 1 ? Y : Z;
-
         public XYZ Add(XYZ v) => new XYZ(X + v.X, Y + v.Y, Z + v.Z);
         public XYZ Subtract(XYZ v) => new XYZ(X - v.X, Y - v.Y, Z - v.Z);
         public XYZ Multiply(double k) => new XYZ(X * k, Y * k, Z * k);
@@ -35,10 +33,8 @@ namespace Autodesk.Revit.DB
         public double GetLength() => Math.Sqrt(X * X + Y * Y + Z * Z);
         public double DistanceTo(XYZ p) => Subtract(p).GetLength();
         public bool IsZeroLength() => GetLength() < 1e-9;
-        public bool IsUnitLength() => Math.Abs(GetLength() - 1) < 1e-9;
         public bool IsAlmostEqualTo(XYZ p) => IsAlmostEqualTo(p, 1e-9);
         public bool IsAlmostEqualTo(XYZ p, double tolerance) => DistanceTo(p) <= tolerance;
-        public double AngleTo(XYZ v) => Math.Acos(Math.Max(-1, Math.Min(1, Normalize().DotProduct(v.Normalize()))));
 
         public XYZ Normalize()
         {
@@ -73,13 +69,6 @@ namespace Autodesk.Revit.DB
         public XYZ BasisX { get; set; } = XYZ.BasisX;
         public XYZ BasisY { get; set; } = XYZ.BasisY;
         public XYZ BasisZ { get; set; } = XYZ.BasisZ;
-
-        public static Transform CreateTranslation(XYZ vector)
-        {
-            var t = Identity;
-            t.Origin = vector;
-            return t;
-        }
 
         public XYZ OfPoint(XYZ p) => Origin + OfVector(p);
         public XYZ OfVector(XYZ v) => BasisX * v.X + BasisY * v.Y + BasisZ * v.Z;
@@ -119,7 +108,6 @@ namespace Autodesk.Revit.DB
         public Transform Transform { get; set; } = Transform.Identity;
         public XYZ Min { get; set; } = XYZ.Zero;
         public XYZ Max { get; set; } = XYZ.Zero;
-        public bool Enabled { get; set; } = true;
     }
 
     public enum ViewDetailLevel { Undefined = 0, Coarse = 1, Medium = 2, Fine = 3 }
@@ -156,7 +144,6 @@ namespace Autodesk.Revit.DB
         }
 
         public Transform Transform { get; }
-        public GeometryElement GetSymbolGeometry() => _symbolGeometry;
 
         public GeometryElement GetInstanceGeometry() => new GeometryElement(_symbolGeometry.Select(g =>
             g is Solid s ? s.CreateTransformed(Transform) : g is Curve c ? c.CreateTransformed(Transform) : g));
@@ -182,10 +169,8 @@ namespace Autodesk.Revit.DB
 
     public class IntersectionResult
     {
-        internal IntersectionResult(XYZ point, double parameter, double distance) { XYZPoint = point; Parameter = parameter; Distance = distance; }
-        public XYZ XYZPoint { get; }
+        internal IntersectionResult(double parameter) { Parameter = parameter; }
         public double Parameter { get; }
-        public double Distance { get; }
     }
 
     public abstract class Curve : GeometryObject
@@ -236,8 +221,7 @@ namespace Autodesk.Revit.DB
         public override IntersectionResult Project(XYZ point)
         {
             double t = Math.Max(0, Math.Min(Length, (point - _p0).DotProduct(Direction)));
-            var q = Evaluate(t, false);
-            return new IntersectionResult(q, t, q.DistanceTo(point));
+            return new IntersectionResult(t);
         }
 
         public override IList<XYZ> Tessellate() => new List<XYZ> { _p0, _p1 };
@@ -257,7 +241,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<Curve> _curves = new List<Curve>();
         public void Append(Curve curve) => _curves.Add(curve);
-        public int NumberOfCurves() => _curves.Count;
         public IEnumerator<Curve> GetEnumerator() => _curves.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -286,7 +269,6 @@ namespace Autodesk.Revit.DB
     {
         internal Mesh(IList<XYZ> vertices) { Vertices = vertices.ToList(); }
         public IList<XYZ> Vertices { get; }
-        public int NumTriangles => Math.Max(0, Vertices.Count - 2);
     }
 
     public class Edge : GeometryObject
@@ -294,7 +276,6 @@ namespace Autodesk.Revit.DB
         private readonly Line _line;
         internal Edge(Line line) { _line = line; }
         public Reference Reference { get; internal set; }
-        public double ApproximateLength => _line.Length;
         public Curve AsCurve() => _line;
         public IList<XYZ> Tessellate() => _line.Tessellate();
     }
@@ -316,14 +297,10 @@ namespace Autodesk.Revit.DB
             _corners = corners;
             FaceNormal = normal.Normalize();
             Origin = corners[0];
-            XVector = (corners[1] - corners[0]).Normalize();
-            YVector = FaceNormal.CrossProduct(XVector).Normalize();
         }
 
         public XYZ FaceNormal { get; }
         public XYZ Origin { get; }
-        public XYZ XVector { get; }
-        public XYZ YVector { get; }
         public override double Area => Solid.PolygonNormal(_corners).GetLength() / 2.0;
         public override Mesh Triangulate() => new Mesh(_corners);
     }
@@ -333,8 +310,6 @@ namespace Autodesk.Revit.DB
         private readonly List<Face> _items;
         internal FaceArray(IEnumerable<Face> items) { _items = items.ToList(); }
         public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
-        public Face get_Item(int index) => _items[index];
         public IEnumerator GetEnumerator() => _items.GetEnumerator();
     }
 
@@ -343,8 +318,6 @@ namespace Autodesk.Revit.DB
         private readonly List<Edge> _items;
         internal EdgeArray(IEnumerable<Edge> items) { _items = items.ToList(); }
         public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
-        public Edge get_Item(int index) => _items[index];
         public IEnumerator GetEnumerator() => _items.GetEnumerator();
     }
 
@@ -379,7 +352,6 @@ namespace Autodesk.Revit.DB
         public FaceArray Faces { get; private set; }
         public EdgeArray Edges { get; private set; }
         public double Volume => Math.Abs(PolygonNormal(_loop).DotProduct(_extrusion)) / 2.0;
-        public double SurfaceArea => Faces.Cast<Face>().Sum(f => f.Area);
 
         internal IEnumerable<XYZ> Vertices => _loop.Concat(_loop.Select(p => p + _extrusion));
 

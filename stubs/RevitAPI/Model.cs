@@ -163,7 +163,6 @@ namespace Autodesk.Revit.DB
 
         public StructuralType StructuralType { get; }
         public XYZ HandOrientation { get; }
-        public FamilySymbol Symbol => _symbol;
         public override ElementId GetTypeId() => _symbol.Id;
 
         private static IEnumerable<XYZ> Rectangle(XYZ c, XYZ hx, XYZ hy) => new[] { c - hx - hy, c + hx - hy, c + hx + hy, c - hx + hy };

@@ -76,17 +76,15 @@ namespace Autodesk.Revit.DB
         public ScheduleFilter(ScheduleFieldId fieldId, ScheduleFilterType filterType, string value)
         {
             FieldId = fieldId;
-            FilterType = filterType;
             _value = value;
         }
 
         public ScheduleFieldId FieldId { get; }
-        public ScheduleFilterType FilterType { get; }
         public bool IsStringValue => _value is string;
         public string GetStringValue() => _value as string;
         public void SetValue(string value) => _value = value;
 
-        internal ScheduleFilter Copy() => new ScheduleFilter(FieldId, FilterType, null) { _value = _value };
+        internal ScheduleFilter Copy() => new ScheduleFilter(FieldId, ScheduleFilterType.Equal, null) { _value = _value };
     }
 
     /// <summary>

@@ -39,16 +39,14 @@ namespace Autodesk.Revit.DB
 
     public class ExternalDefinition : Definition
     {
-        internal ExternalDefinition(string name, ForgeTypeId spec, Guid guid, DefinitionGroup group, bool visible)
+        internal ExternalDefinition(string name, ForgeTypeId spec, Guid guid, bool visible)
             : base(name, spec)
         {
             GUID = guid;
-            OwnerGroup = group;
             Visible = visible;
         }
 
         public Guid GUID { get; }
-        public DefinitionGroup OwnerGroup { get; }
         public bool Visible { get; }
 
         public override bool Equals(object obj) => obj is ExternalDefinition d && d.GUID == GUID;
@@ -76,7 +74,7 @@ namespace Autodesk.Revit.DB
                 if (cols[0] == "GROUP" && cols.Length >= 3)
                     groupsById[cols[1]] = Groups.Add(cols[2]);
                 else if (cols[0] == "PARAM" && cols.Length >= 6 && groupsById.TryGetValue(cols[4], out var g))
-                    g.Definitions.Add(new ExternalDefinition(cols[2], new ForgeTypeId(cols[3]), Guid.Parse(cols[1]), g, cols[5] == "1"));
+                    g.Definitions.Add(new ExternalDefinition(cols[2], new ForgeTypeId(cols[3]), Guid.Parse(cols[1]), cols[5] == "1"));
             }
         }
 
@@ -149,7 +147,7 @@ namespace Autodesk.Revit.DB
         {
             if (_file.Groups.SelectMany(g => g.Definitions).Any(d => d.Name == options.Name))
                 throw new Autodesk.Revit.Exceptions.ArgumentException("A parameter named " + options.Name + " already exists in the file.");
-            var d = new ExternalDefinition(options.Name, options.Type, options.GUID, _group, options.Visible);
+            var d = new ExternalDefinition(options.Name, options.Type, options.GUID, options.Visible);
             _items.Add(d);
             _file.Save();
             return d;

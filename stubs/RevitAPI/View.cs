@@ -135,11 +135,9 @@ namespace Autodesk.Revit.DB
 
         private ViewSheet(Document document, ElementId titleBlockTypeId) : base(document, "Без имени", ViewType.DrawingSheet, BuiltInCategory.OST_Sheets)
         {
-            TitleBlockTypeId = titleBlockTypeId;
             _number = "Лист-" + Id.Value;
         }
 
-        public ElementId TitleBlockTypeId { get; }
         public BoundingBoxUV Outline => new BoundingBoxUV(0, 0, 420 / 304.8, 297 / 304.8);
 
         public static ViewSheet Create(Document document, ElementId titleBlockTypeId)
@@ -209,8 +207,6 @@ namespace Autodesk.Revit.DB
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The view cannot be added to the sheet.");
             return new Viewport(document, viewSheetId, viewId, point);
         }
-
-        public XYZ GetBoxCenter() => _center;
 
         public void SetBoxCenter(XYZ newCenterPoint)
         {
