@@ -45,7 +45,7 @@ namespace CreateSections
 
             var bb = SectionBoxFitter.BuildBoxFromVertices(
                 GeomVerts.GetWorldVertices(beam), A, null, null, true, null, null, null, tpl?.Offsets?.ToFeet());
-            return CreateNamed(doc, sectionTypeId, bb, name);
+            return Utilits.CreateNamedSection(doc, sectionTypeId, bb, name);
         }
 
         /// <summary>
@@ -77,7 +77,7 @@ namespace CreateSections
                 0.0,
                 halfAlong + extraPositiveAlongView * Mm,
                 tpl?.Offsets?.ToFeet());
-            return CreateNamed(doc, sectionTypeId, bb, name);
+            return Utilits.CreateNamedSection(doc, sectionTypeId, bb, name);
         }
 
         /// <summary>
@@ -97,7 +97,7 @@ namespace CreateSections
                 backClearance * Mm,
                 true,
                 tpl?.Offsets?.ToFeet());
-            return CreateNamed(doc, sectionTypeId, bb, name);
+            return Utilits.CreateNamedSection(doc, sectionTypeId, bb, name);
         }
 
         /// <summary>
@@ -118,13 +118,6 @@ namespace CreateSections
             dir = new XYZ(d.X, d.Y, 0.0).Normalize();
             // A vertical axis has no horizontal direction.
             return !dir.IsZeroLength();
-        }
-
-        private static View CreateNamed(Document doc, ElementId sectionTypeId, BoundingBoxXYZ bb, string name)
-        {
-            var vs = ViewSection.CreateSection(doc, sectionTypeId, bb);
-            if (vs != null) Utilits.TryRenameSafe(doc, vs, name);
-            return vs;
         }
     }
 }

@@ -43,7 +43,7 @@ namespace CreateSections
 
             var bb = SectionBoxFitter.BuildBoxFromVertices(
                 GeomVerts.GetWorldVertices(column), A, null, null, true, null, null, null, tpl?.Offsets?.ToFeet());
-            return CreateNamed(doc, sectionTypeId, bb, name);
+            return Utilits.CreateNamedSection(doc, sectionTypeId, bb, name);
         }
 
         /// <summary>
@@ -77,7 +77,7 @@ namespace CreateSections
                 50.0 * Mm,
                 true,
                 tpl?.Offsets?.ToFeet());
-            return CreateNamed(doc, sectionTypeId, bb, name);
+            return Utilits.CreateNamedSection(doc, sectionTypeId, bb, name);
         }
 
         /// <summary>HandOrientation flattened to the XY plane; world X when it is vertical.</summary>
@@ -86,13 +86,6 @@ namespace CreateSections
             var hand = column.HandOrientation;
             var flat = new XYZ(hand.X, hand.Y, 0.0);
             return flat.IsZeroLength() ? XYZ.BasisX : flat.Normalize();
-        }
-
-        private static View CreateNamed(Document doc, ElementId sectionTypeId, BoundingBoxXYZ bb, string name)
-        {
-            var vs = ViewSection.CreateSection(doc, sectionTypeId, bb);
-            if (vs != null) Utilits.TryRenameSafe(doc, vs, name);
-            return vs;
         }
     }
 }

@@ -256,6 +256,14 @@ namespace CreateSections
             PlaceSchedulesInColumn(doc, sheet, schedules, left, top, gap, false);
         }
 
+        /// <summary>A section with the box, renamed as TryRenameSafe does (for ColumnViews and BeamViews).</summary>
+        internal static View CreateNamedSection(Document doc, ElementId sectionTypeId, BoundingBoxXYZ box, string name)
+        {
+            var vs = ViewSection.CreateSection(doc, sectionTypeId, box);
+            if (vs != null) TryRenameSafe(doc, vs, name);
+            return vs;
+        }
+
         private static ViewSheet CreateNamedSheet(Document doc, ElementId titleblockTypeId, string sheetNumber, string sheetName)
         {
             var sheet = SheetUtils.CreateSheet(doc, doc.GetElement(titleblockTypeId) as FamilySymbol);
