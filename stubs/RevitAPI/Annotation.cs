@@ -49,14 +49,11 @@ namespace Autodesk.Revit.DB
 
         public ElementId ChangeTypeId(ElementId typeId)
         {
-            Document.EnsureModifiable();
             var type = Document.GetElement(typeId) as ElementType;
             var current = Document.GetElement(_typeId);
             if (type == null || (current != null && current.GetType() != type.GetType()))
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The type is not valid for this element.");
-            var old = _typeId;
-            _typeId = typeId;
-            Document.OnRollBack(() => _typeId = old);
+            Document.Change(() => _typeId, v => _typeId = v, typeId);
             return _typeId;
         }
     }

@@ -59,6 +59,15 @@ namespace Autodesk.Revit.DB
 
         /// <summary>Remembers how to undo a change made in the open transaction; outside one there is nothing to undo.</summary>
         internal void OnRollBack(Action undo) => OpenTransaction?.Undo.Add(undo);
+
+        /// <summary>Changes a value, which needs an open transaction; a roll-back puts the old value back.</summary>
+        internal void Change<T>(Func<T> get, Action<T> set, T value)
+        {
+            EnsureModifiable();
+            var old = get();
+            set(value);
+            OnRollBack(() => set(old));
+        }
     }
 
     public enum ElementTypeGroup { PathReinforcementType = 42 }

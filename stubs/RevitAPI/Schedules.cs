@@ -107,13 +107,7 @@ namespace Autodesk.Revit.DB
         public XYZ Point
         {
             get => _point;
-            set
-            {
-                Document.EnsureModifiable();
-                var old = _point;
-                _point = value;
-                Document.OnRollBack(() => _point = old);
-            }
+            set => Document.Change(() => _point, v => _point = v, value);
         }
 
         public static ScheduleSheetInstance Create(Document document, ElementId viewSheetId, ElementId scheduleId, XYZ origin)

@@ -57,12 +57,9 @@ namespace Autodesk.Revit.DB
             get => _templateId;
             set
             {
-                Document.EnsureModifiable();
                 if (value != ElementId.InvalidElementId && !IsValidViewTemplate(value))
                     throw new Autodesk.Revit.Exceptions.ArgumentException("The id is not a valid template for this view.");
-                var old = _templateId;
-                _templateId = value;
-                Document.OnRollBack(() => _templateId = old);
+                Document.Change(() => _templateId, v => _templateId = v, value);
             }
         }
 
@@ -153,13 +150,10 @@ namespace Autodesk.Revit.DB
             get => _number;
             set
             {
-                Document.EnsureModifiable();
                 if (new FilteredElementCollector(Document).OfClass(typeof(ViewSheet)).Cast<ViewSheet>()
                         .Any(s => s != this && string.Equals(s.SheetNumber, value, StringComparison.OrdinalIgnoreCase)))
                     throw new Autodesk.Revit.Exceptions.ArgumentException("Sheet number is already in use.");
-                var old = _number;
-                _number = value;
-                Document.OnRollBack(() => _number = old);
+                Document.Change(() => _number, v => _number = v, value);
             }
         }
     }
@@ -208,13 +202,7 @@ namespace Autodesk.Revit.DB
             return new Viewport(document, viewSheetId, viewId, point);
         }
 
-        public void SetBoxCenter(XYZ newCenterPoint)
-        {
-            Document.EnsureModifiable();
-            var old = _center;
-            _center = newCenterPoint;
-            Document.OnRollBack(() => _center = old);
-        }
+        public void SetBoxCenter(XYZ newCenterPoint) => Document.Change(() => _center, v => _center = v, newCenterPoint);
 
         public Outline GetBoxOutline()
         {
