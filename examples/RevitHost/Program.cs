@@ -1,6 +1,6 @@
 // The hosts' part, as Revit and the QuaviBex loader would do it: a stand-in Revit session with a small model,
 // and each plug-in's App and commands started in it. No runtime context is registered (no loader is here),
-// so every command answers with its licence refusal.
+// so each answers with its licence refusal, or reports that it needs WPF, which this machine lacks.
 using System;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
