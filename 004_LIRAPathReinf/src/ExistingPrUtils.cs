@@ -47,6 +47,15 @@ namespace LIRA_PathReinf
                 var hostNormal = GetHostPlaneNormal(doc, pr) ?? XYZ.BasisZ;
                 var tangent = (p1 - p0).Normalize();
                 var barsDir = tangent.CrossProduct(hostNormal).Normalize();
+                // The bars lie on the side of the path where the bounding-box centre of its
+                // RebarInSystem falls, as Recolors finds it; barsDir is turned to that side.
+                foreach (var depId in pr.GetDependentElements(new ElementClassFilter(typeof(RebarInSystem))))
+                {
+                    var bb = (doc.GetElement(depId) as RebarInSystem)?.get_BoundingBox(view);
+                    if (bb == null) continue;
+                    var dv = ((bb.Min + bb.Max) * 0.5 - origin).DotProduct(barsDir);
+                    if (Math.Abs(dv) > 1e-6) { if (dv < 0.0) barsDir = barsDir.Negate(); break; }
+                }
 
                 var hostIdParam = pr.get_Parameter(BuiltInParameter.HOST_ID_PARAM);
                 var hostId = hostIdParam?.AsElementId() ?? ElementId.InvalidElementId;
@@ -232,7 +241,7 @@ namespace LIRA_PathReinf
         /// <summary>
         /// A zone counts as covered only when every vertex lies inside the rectangle spanned by the
         /// path: within half the trajectory length along it, and from zero up to the bar length
-        /// along the bar direction, the side PathReinPlacer grows the bars on.
+        /// along the bar direction, which points to the side the path's own bars lie on.
         /// </summary>
         internal static bool IsCoveredByPR_NoAnch_Asym(
             Document doc,

@@ -391,7 +391,7 @@ internal static class PathReinPlacer
 
 
 
-    internal static double BestPrAreaForDs(
+    private static double BestPrAreaForDs(
     Document doc,
     DsInfo d,
     List<LocalPrInfo> prs,

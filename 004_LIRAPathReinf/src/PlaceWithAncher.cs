@@ -44,18 +44,19 @@ namespace LIRA_PathReinf
             foreach (var kv in exceeding)
             {
                 var kept = new List<DsInfo>();
+                // Only the paths of this zone (their partition) count for it.
+                var zoneExisting = existing.Where(pr => pr.Partition == PathReinPlacer.GetPartitionName(kv.Key)).ToList();
                 foreach (var d in kv.Value)
                 {
                     processed++;
                     // Only the bars that reach the DS with their anchorage count; their areas add up.
-                    double provided = PathReinPlacer.SumPrAreaForDs(doc, d, existing, A_bg, vm);
+                    double provided = PathReinPlacer.SumPrAreaForDs(doc, d, zoneExisting, A_bg, vm);
                     double deficit = ExistingPrUtils.SelectASByVm(d, vm) - A_bg - provided;
                     if (deficit <= 1e-6) continue;
 
-                    double best = PathReinPlacer.BestPrAreaForDs(doc, d, existing, A_bg, vm);
                     log?.Invoke(string.Format(CultureInfo.InvariantCulture,
-                        "DS {0}: недостаток {1:F3} см²/м (анкеруется допов: {2:F3} см²/м, лучший {3:F3})",
-                        d.Id.ValueToLong(), deficit, provided, best));
+                        "DS {0}: недостаток {1:F3} см²/м (анкеруется допов: {2:F3} см²/м)",
+                        d.Id.ValueToLong(), deficit, provided));
                     deficits[d.Id] = deficit;
                     kept.Add(d);
                 }

@@ -632,6 +632,8 @@ namespace LIRA_PathReinf
             {
                 var p = ds?.LookupParameter("Lira.№ Элемента");
                 if (p != null && p.StorageType == StorageType.String) return p.AsString();
+                // 006 makes the parameter a Number.
+                if (p != null && p.StorageType == StorageType.Double && p.HasValue) return p.AsDouble().ToString(CultureInfo.InvariantCulture);
             }
             catch { }
             return null;
@@ -680,7 +682,7 @@ namespace LIRA_PathReinf
                     return (int)Math.Round(UnitUtils.ConvertFromInternalUnits(p2.AsDouble(), UnitTypeId.Millimeters));
             }
 
-            string type = pr.get_Parameter(BuiltInParameter.PATH_REIN_TYPE_1)?.AsString();
+            string type = pr.get_Parameter(BuiltInParameter.RBS_REBAR_SYSTEM_ARRAY_TYPE_PARAM)?.AsString();
             if (!string.IsNullOrWhiteSpace(type))
             {
                 // A diameter marked with a symbol is tried first, so "Ø12" gives 12. The fallback

@@ -80,14 +80,19 @@ namespace QuaviBex.Tests
         {
             Cell(2, 10);
             Cell(20, 9);
+            Cell(34, 0, as3: 9);
             PathReinPlacer.SetVm(_vm);
 
             int placed = PathReinPlacer.PlaceForPatches(_doc, FindPatches(), _vm, _axes, _ => { });
             int again = PathReinPlacer.PlaceForPatches(_doc, FindPatches(), _vm, _axes, _ => { });
+            _vm.LowX = false;
+            _vm.LowY = true;                    // bottom Y: the path is flipped, its bars lie on the other side
+            int placedY = PathReinPlacer.PlaceForPatches(_doc, FindPatches(), _vm, _axes, _ => { });
+            int againY = PathReinPlacer.PlaceForPatches(_doc, FindPatches(), _vm, _axes, _ => { });
 
-            Assert.Equal(2, placed);
-            Assert.Equal(0, again);
-            var prs = new FilteredElementCollector(_doc).OfClass(typeof(PathReinforcement)).Cast<PathReinforcement>().ToList();
+            Assert.Equal((2, 0, 1, 0), (placed, again, placedY, againY));
+            var prs = new FilteredElementCollector(_doc).OfClass(typeof(PathReinforcement)).Cast<PathReinforcement>()
+                .Where(pr => pr.get_Parameter(BuiltInParameter.NUMBER_PARTITION_PARAM).AsString() != "низ Y доп").ToList();
             Assert.Equal(2, prs.Count);
             Assert.All(prs, pr =>
             {
@@ -100,21 +105,45 @@ namespace QuaviBex.Tests
         }
 
         [Fact]
-        public void New_dop_places_for_what_anchored_bars_do_not_cover()
+        public void New_dop_places_for_what_anchored_bars_of_its_zone_do_not_cover()
         {
-            Cell(2, 10);
-            Cell(20, 9);
+            Cell(2, 10, as3: 10);
+            Cell(20, 9, as3: 9);
             var logged = new List<string>();
 
             int first = PlaceWithAncher.Run(_doc, _vm, _view, new List<HostConstruct> { Host() }, _axes, logged.Add);
             int prsAfterFirst = PathReinforcements();
             int second = PlaceWithAncher.Run(_doc, _vm, _view, new List<HostConstruct> { Host() }, _axes, logged.Add);
+            _vm.LowX = false;
+            _vm.LowY = true;                    // the bottom X bars do not count for bottom Y
+            PlaceWithAncher.Run(_doc, _vm, _view, new List<HostConstruct> { Host() }, _axes, logged.Add);
 
             Assert.Equal(2, first);
             Assert.Equal(2, prsAfterFirst);
             Assert.Equal(2, second);
-            Assert.Equal(2, PathReinforcements());
-            Assert.Contains("Все DS перекрыты существующими допами с учётом анкеровки.", logged);
+            Assert.Single(logged, "Все DS перекрыты существующими допами с учётом анкеровки.");
+            Assert.Equal(4, PathReinforcements());
+        }
+
+        [Fact]
+        public void Hosts_and_axes_are_picked_on_the_hosts_edges_and_Esc_cancels()
+        {
+            var wall = new Wall(_doc, Line.CreateBound(new XYZ(0, 20, 0), new XYZ(10, 20, 0)), 250 * Mm, 10);
+            var uidoc = new UIApplication(_doc).ActiveUIDocument;
+            uidoc.Selection.QueuePick(new List<Reference> { new Reference(_slab), new Reference(wall), new Reference(_slab), new Reference(Cell(2, 10)) });
+
+            var hosts = SelectionHelpers.PickHostElements(uidoc).Select(h => GeometryHelpers.ReadHostConstruct(_doc, h)).ToList();
+            uidoc.Selection.QueuePick(_slab, new XYZ(5, 0.3, 10));     // X: two clicks near the edge y = 0
+            uidoc.Selection.QueuePick(_slab, new XYZ(25, 0.1, 10));
+            uidoc.Selection.QueuePick(_slab, new XYZ(39.8, 9, 10));    // Y: towards −Y along the edge x = 40
+            uidoc.Selection.QueuePick(_slab, new XYZ(39.9, 1, 10));
+            var axes = SelectionHelpers.PickAxisXandY_OnSelectedHostsEdges(uidoc, hosts);
+            uidoc.Selection.QueuePick(_slab, new XYZ(5, 0.3, 10));
+
+            Assert.Equal(new[] { _slab.Id, wall.Id }, hosts.Select(h => h.Id));
+            Assert.True(axes.X.IsAlmostEqualTo(XYZ.BasisX));
+            Assert.True(axes.Y.IsAlmostEqualTo(XYZ.BasisY.Negate()));
+            Assert.Throws<Autodesk.Revit.Exceptions.OperationCanceledException>(() => SelectionHelpers.PickAxisXandY_OnSelectedHostsEdges(uidoc, hosts));
         }
 
         [Fact]
@@ -128,12 +157,16 @@ namespace QuaviBex.Tests
             var reinforced = Cell(2, 10);
             var bare = Cell(20, 11);
             var heavy = Cell(30, 40);
+            TestModel.BindProjectParameter(_doc, "Lira.№ Элемента", SpecTypeId.Number, BuiltInCategory.OST_GenericModel);
+            TestModel.InTransaction(_doc, () => bare.LookupParameter("Lira.№ Элемента").Set(1003.0));
             PathReinPlacer.SetVm(_vm);
             PathReinPlacer.PlaceForPatches(_doc, FindPatches().Where(p => p.Members.Any(m => m.Id == reinforced.Id)).ToList(), _vm, _axes, _ => { });
+            var logged = new List<string>();
 
-            int coloured = Recolors.Run(_doc, _view, _vm, new List<HostConstruct> { Host() }, _axes, _ => { });
+            int coloured = Recolors.Run(_doc, _view, _vm, new List<HostConstruct> { Host() }, _axes, logged.Add);
 
             Assert.Equal(3, coloured);
+            Assert.Contains("1003: Над элементом нет ни одного допа", logged);
             Assert.Equal((0, 200, 0), Colour(reinforced));   // 10 − 5.65 of Ø12/200 left
             Assert.Equal((250, 250, 0), Colour(bare));       // 11, no bars over it
             Assert.Equal((250, 0, 0), Colour(heavy));        // past the last row
@@ -196,8 +229,8 @@ namespace QuaviBex.Tests
             Assert.Equal(4000 * Mm, ExistingPrUtils.RoundUpToPreferredFt(4000 * Mm, "x"), 9);
         }
 
-        /// <summary>A 1 m square cell at the slab's mid-plane, its AS1 in cm²/m, listed in ds_host_map.csv under the slab.</summary>
-        private DirectShape Cell(double x, double as1, bool mapped = true)
+        /// <summary>A 1 m square cell at the slab's mid-plane, its AS1 (and AS3) in cm²/m, listed in ds_host_map.csv under the slab.</summary>
+        private DirectShape Cell(double x, double as1, bool mapped = true, double as3 = 0)
         {
             double side = 1000 * Mm;
             double z = 10 - 100 * Mm;
@@ -205,6 +238,7 @@ namespace QuaviBex.Tests
             TestModel.InTransaction(_doc, () =>
             {
                 ds.LookupParameter("Lira.AS1.Полная").Set(as1);
+                ds.LookupParameter("Lira.AS3.Полная").Set(as3);
                 ds.LookupParameter("Lira.Координаты").Set(string.Join("\n",
                     TestModel.Rect(x, 2, x + side, 2 + side, z).Select(p => FormattableString.Invariant($"{p.X * 0.3048};{p.Y * 0.3048};{p.Z * 0.3048}"))));
             });

@@ -35,6 +35,10 @@ namespace Autodesk.Revit.UI.Selection
         /// <summary>Queues the user's next answer to a pick: a Reference, a list of them, or a point.</summary>
         public void QueuePick(object answer) => _picks.Enqueue(answer);
 
+        /// <summary>Queues a click on a point of an element (a pick of ObjectType.PointOnElement).</summary>
+        public void QueuePick(Element element, XYZ globalPoint) =>
+            _picks.Enqueue(new Reference(element.Id, element.Id.Value.ToString(System.Globalization.CultureInfo.InvariantCulture), globalPoint));
+
         public Reference PickObject(ObjectType objectType, ISelectionFilter selectionFilter, string statusPrompt) => (Reference)Next();
 
         /// <summary>The queued references that the filter allows.</summary>
