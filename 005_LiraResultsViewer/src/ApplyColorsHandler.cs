@@ -30,8 +30,9 @@ namespace LiraResultsViewer
         public Color OverflowDbColor { get; set; } = new Color(0, 0, 0);
 
         /// <summary>
-        /// Colours every rebar in the active view that has a readable value. Bars without a value
-        /// keep their existing override.
+        /// Colours every Generic Model element in the active view (the DirectShapes that 006 writes
+        /// the values on) that has a readable value. Elements without a value keep their existing
+        /// override.
         /// </summary>
         public void Execute(UIApplication uiApp)
         {
@@ -57,7 +58,7 @@ namespace LiraResultsViewer
 
                 // Limited to elements visible in the active view, unlike show-by-row.
                 var elements = new FilteredElementCollector(doc, view.Id)
-                    .OfCategory(BuiltInCategory.OST_Rebar)
+                    .OfCategory(BuiltInCategory.OST_GenericModel)
                     .WhereElementIsNotElementType()
                     .ToElements();
 
@@ -109,7 +110,7 @@ namespace LiraResultsViewer
         private static double? GetDoubleParameter(Element el, string name)
         {
             var p = el.LookupParameter(name);
-            if (p == null) return null;
+            if (p == null || !p.HasValue) return null;
 
             switch (p.StorageType)
             {

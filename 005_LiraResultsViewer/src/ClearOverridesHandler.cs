@@ -6,13 +6,13 @@ namespace LiraResultsViewer
 {
     /// <summary>
     /// Внешнее событие "сброс переопределений".
-    /// Применяет пустые OverrideGraphicSettings ко всем элементам категории OST_Rebar на активном виде.
+    /// Применяет пустые OverrideGraphicSettings ко всем элементам категории OST_GenericModel на активном виде.
     /// </summary>
     public class ClearOverridesHandler : IExternalEventHandler
     {
         /// <summary>
-        /// Resets the graphics of every rebar visible in the active view, including overrides not
-        /// set by this add-in.
+        /// Resets the graphics of every Generic Model element visible in the active view, including
+        /// overrides not set by this add-in.
         /// </summary>
         public void Execute(UIApplication uiApp)
         {
@@ -26,7 +26,7 @@ namespace LiraResultsViewer
                 if (view == null || view.IsTemplate) return;
 
                 var elements = new FilteredElementCollector(doc, view.Id)
-                    .OfCategory(BuiltInCategory.OST_Rebar)
+                    .OfCategory(BuiltInCategory.OST_GenericModel)
                     .WhereElementIsNotElementType()
                     .ToElements();
 
@@ -43,7 +43,7 @@ namespace LiraResultsViewer
                     t.Commit();
                 }
 
-                // Shown even when the view had no rebar.
+                // Shown even when the view had no such element.
                 TaskDialog.Show("Просмотр результатов", "Переопределения графики сброшены.");
             }
             catch (Exception ex)

@@ -568,7 +568,7 @@ namespace LiraResultsViewer
 
     /// <summary>
     /// ExternalEvent-handler «Скрыть выбранные элементы»: ищет в активном виде
-    /// элементы категории BuiltInCategory.OST_Entourage,
+    /// элементы категории BuiltInCategory.OST_GenericModel,
     /// у которых параметр <see cref="ParamName"/> лежит в полуинтервале
     /// (<see cref="LowerBound"/>, <see cref="UpperBound"/>], и делает
     /// их невидимыми через View.HideElements.
@@ -594,7 +594,7 @@ namespace LiraResultsViewer
 
                 // Только видимые в текущем виде элементы.
                 var elements = new FilteredElementCollector(doc, view.Id)
-                    .OfCategory(BuiltInCategory.OST_Entourage)
+                    .OfCategory(BuiltInCategory.OST_GenericModel)
                     .WhereElementIsNotElementType()
                     .ToElements();
 
@@ -643,9 +643,9 @@ namespace LiraResultsViewer
         public static double? GetDoubleParameter(Element el, string name)
         {
             var p = el.LookupParameter(name);
-            // An element without the parameter, or with an empty or unparsable string, yields null
-            // and is skipped rather than treated as zero.
-            if (p == null) return null;
+            // An element without the parameter or its value, or with an empty or unparsable string,
+            // yields null and is skipped rather than treated as zero.
+            if (p == null || !p.HasValue) return null;
             switch (p.StorageType)
             {
                 case StorageType.Double: return p.AsDouble();

@@ -41,10 +41,10 @@ namespace LiraResultsViewer
                 if (view == null || view.IsTemplate) return;
                 if (string.IsNullOrEmpty(ParamName)) return;
 
-                // Collects rebar from the whole document, not just the active view, so bars
-                // already hidden in the view are also found.
+                // Collects Generic Model elements from the whole document, not just the active
+                // view, so elements already hidden in the view are also found.
                 var elements = new FilteredElementCollector(doc)
-                    .OfCategory(BuiltInCategory.OST_Rebar)
+                    .OfCategory(BuiltInCategory.OST_GenericModel)
                     .WhereElementIsNotElementType()
                     .ToElements();
 
@@ -70,8 +70,8 @@ namespace LiraResultsViewer
 
                 using var t = new Transaction(doc, "Показать по строке шкалы");
                 t.Start();
-                // Only unhides the matching bars; bars outside the range keep their current
-                // visibility.
+                // Only unhides the matching elements; elements outside the range keep their
+                // current visibility.
                 view.UnhideElements(toShow);
                 t.Commit();
             }
@@ -91,7 +91,7 @@ namespace LiraResultsViewer
         private static double? GetDoubleParameter(Element el, string name)
         {
             var p = el.LookupParameter(name);
-            if (p == null) return null;
+            if (p == null || !p.HasValue) return null;
             switch (p.StorageType)
             {
                 case StorageType.Double:

@@ -7,12 +7,13 @@ namespace RevitDirectShape
 {
     public static class GeometryHelpers
     {
-        /// <summary>1 mm, in feet: how far a point may lie off the polygon's plane.</summary>
+        /// <summary>1 mm, in feet: how far a point may lie off the polygon's plane, and how close two consecutive points may be.</summary>
         private const double PlaneTolerance = 1.0 / 304.8;
 
         /// <summary>
         /// The plane of a polygon (normal by Newell's method, origin at its first point). False, with the reason
-        /// in err, for fewer than three points, collinear points or a point off the plane.
+        /// in err, for fewer than three points, consecutive points closer than 1 mm (a repeated node, whose
+        /// zero-length edge could not be built), collinear points or a point off the plane.
         /// </summary>
         public static bool TryGetPlane(List<XYZ> pts, out Plane plane, out string err)
         {
@@ -22,6 +23,16 @@ namespace RevitDirectShape
             {
                 err = "меньше трёх точек";
                 return false;
+            }
+
+            for (int i = 0; i < pts.Count; i++)
+            {
+                int next = (i + 1) % pts.Count;
+                if (pts[i].DistanceTo(pts[next]) < PlaneTolerance)
+                {
+                    err = $"точки {i + 1} и {next + 1} ближе 1 мм";
+                    return false;
+                }
             }
 
             var normal = NewellNormal(pts);

@@ -11,17 +11,17 @@ namespace RevitDirectShape
     /// <summary>
     /// Reads a LIRA table from CSV or from the first sheet of an .xlsx: the first row is the header and is
     /// skipped; each further non-empty row comes back as its cells' text. CSV cells are split on ';' (or a tab,
-    /// or ',' when the line has neither).
+    /// or ',' when the line has neither); a CSV file is read as UTF-8, or as Windows-1251 when it is not valid UTF-8.
     /// </summary>
     internal static class LiraTable
     {
         public static List<(int Line, string[] Cells)> ReadRows(string path)
         {
             var rows = new List<(int, string[])>();
+            // Code page 1251 below and ExcelDataReader's fallback 1252 come in .NET only through this provider.
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             if (string.Equals(Path.GetExtension(path), ".xlsx", StringComparison.OrdinalIgnoreCase))
             {
-                // ExcelDataReader asks for code page 1252 as its fallback, which .NET offers only through this provider.
-                Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
                 using var stream = File.Open(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                 using var reader = ExcelReaderFactory.CreateOpenXmlReader(stream);
                 int line = 0;
@@ -36,7 +36,11 @@ namespace RevitDirectShape
                 return rows;
             }
 
-            var lines = File.ReadAllLines(path);
+            // UTF-8 when the file is valid UTF-8, else code page 1251, as Excel saves CSV on a Russian Windows.
+            Encoding encoding = new UTF8Encoding(false, true);
+            try { encoding.GetCharCount(File.ReadAllBytes(path)); }
+            catch (DecoderFallbackException) { encoding = Encoding.GetEncoding(1251); }
+            var lines = File.ReadAllLines(path, encoding);
             for (int i = 1; i < lines.Length; i++)
             {
                 var text = lines[i];

@@ -39,7 +39,6 @@ namespace Autodesk.Revit.DB
         OST_StructuralFoundation = -2001300,
         OST_StructuralFraming = -2001320,
         OST_StructuralColumns = -2001330,
-        OST_Entourage = -2001370,
         OST_Sheets = -2003100,
         OST_Rebar = -2009000,
         OST_RebarTags = -2009010,

@@ -29,10 +29,12 @@ namespace QuaviBex.Tests
             Assert.Contains(warnings, w => w.StartsWith("Elements, строка 5"));
         }
 
-        [Fact]
-        public void Results_are_read_for_both_modes_and_bad_rows_are_warned_about()
+        [Theory]
+        [InlineData("Results.csv")]
+        [InlineData("Results-1251.csv")]           // saved by Excel on a Russian Windows
+        public void Results_are_read_for_both_modes_and_bad_rows_are_warned_about(string file)
         {
-            var map = RcbResultsCSV.Load(Data("Results.csv"), out var warnings);
+            var map = RcbResultsCSV.Load(Data(file), out var warnings);
 
             var rc = Assert.Single(map).Value;
             Assert.Equal(10, map.Keys.Single());
@@ -44,18 +46,20 @@ namespace QuaviBex.Tests
         }
 
         [Fact]
-        public void A_plane_needs_three_points_not_in_a_line_and_all_of_them_on_it()
+        public void A_plane_needs_three_distinct_points_not_in_a_line_and_all_of_them_on_it()
         {
             var square = new List<XYZ> { XYZ.Zero, new XYZ(1, 0, 0), new XYZ(1, 1, 0), new XYZ(0, 1, 0) };
 
             Assert.False(GeometryHelpers.TryGetPlane(square.Take(2).ToList(), out _, out var few));
             Assert.False(GeometryHelpers.TryGetPlane(new List<XYZ> { XYZ.Zero, new XYZ(1, 1, 1), new XYZ(2, 2, 2) }, out _, out var line));
             Assert.False(GeometryHelpers.TryGetPlane(square.Append(new XYZ(0.5, 0.5, 0.01)).ToList(), out _, out var off));
+            Assert.False(GeometryHelpers.TryGetPlane(square.Append(new XYZ(0, 1, 0)).ToList(), out _, out var repeated));
             Assert.True(GeometryHelpers.TryGetPlane(square, out var plane, out _));
 
             Assert.Equal("меньше трёх точек", few);
             Assert.Equal("точки лежат на одной прямой", line);
             Assert.Contains("вне плоскости", off);
+            Assert.Equal("точки 4 и 5 ближе 1 мм", repeated);
             Assert.Equal(1.0, Math.Abs(plane.Normal.Z), 9);
         }
 

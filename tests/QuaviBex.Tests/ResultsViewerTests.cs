@@ -1,6 +1,6 @@
+using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
 using LiraResultsViewer;
 using Xunit;
@@ -20,44 +20,56 @@ namespace QuaviBex.Tests
             _uiApp = new UIApplication(_doc);
             _view = new View(_doc, "План");
             _uiApp.ActiveUIDocument.ActiveView = _view;
-            TestModel.BindProjectParameter(_doc, Param, SpecTypeId.Number, BuiltInCategory.OST_Entourage, BuiltInCategory.OST_Rebar);
+            TestModel.BindProjectParameter(_doc, Param, SpecTypeId.Number, BuiltInCategory.OST_GenericModel);
         }
 
         [Fact]
-        public void Hide_by_row_hides_the_entourage_whose_value_lies_in_the_half_open_range()
+        public void Hide_by_row_hides_the_shapes_whose_value_lies_in_the_half_open_range()
         {
-            var symbol = new FamilySymbol(_doc, BuiltInCategory.OST_Entourage, "Антураж", "Точка");
-            var items = new[] { 1.0, 1.5, 2.0, 2.5, 3.0 }.Select(v => Entourage(symbol, v)).ToList();
-            var rebarInRange = Bar(2.0);
+            var shapes = new double?[] { 1.0, 1.5, 2.0, 2.5, 3.0 }.Select(Shape).ToList();
 
             new HideByRowHandler { ParamName = Param, LowerBound = 1.5, UpperBound = 2.5 }.Execute(_uiApp);
 
-            Assert.Equal(new[] { false, false, true, true, false }, items.Select(e => e.IsHidden(_view)));
-            Assert.False(rebarInRange.IsHidden(_view));
+            Assert.Equal(new[] { false, false, true, true, false }, shapes.Select(e => e.IsHidden(_view)));
         }
 
         [Fact]
-        public void Show_by_row_unhides_the_rebar_in_its_range_even_when_hidden_in_the_view()
+        public void Show_by_row_unhides_the_shapes_in_its_range_even_when_hidden_in_the_view()
         {
-            var bars = new[] { 1.0, 2.0, 3.0 }.Select(v => Bar(v)).ToList();
-            TestModel.InTransaction(_doc, () => _view.HideElements(bars.Select(b => b.Id).ToList()));
+            var shapes = new double?[] { 1.0, 2.0, 3.0 }.Select(Shape).ToList();
+            TestModel.InTransaction(_doc, () => _view.HideElements(shapes.Select(b => b.Id).ToList()));
 
             new ShowByRowHandler { ParamName = Param, LowerBound = 1.0, UpperBound = 2.0 }.Execute(_uiApp);
 
-            Assert.Equal(new[] { true, false, true }, bars.Select(b => b.IsHidden(_view)));
+            Assert.Equal(new[] { true, false, true }, shapes.Select(b => b.IsHidden(_view)));
         }
 
         [Fact]
-        public void Clear_resets_the_overrides_of_the_rebar_in_the_view()
+        public void A_shape_without_a_value_is_neither_hidden_nor_shown_with_the_lowest_row()
         {
-            var bar = Bar(2.0);
+            var valued = Shape(1.0);
+            var empty = Shape(null);
+
+            new HideByRowHandler { ParamName = Param, UpperBound = 2.0 }.Execute(_uiApp);
+            var afterHide = (valued.IsHidden(_view), empty.IsHidden(_view));
+            TestModel.InTransaction(_doc, () => _view.HideElements(new List<ElementId> { empty.Id }));
+            new ShowByRowHandler { ParamName = Param, UpperBound = 2.0 }.Execute(_uiApp);
+
+            Assert.Equal((true, false), afterHide);
+            Assert.Equal((false, true), (valued.IsHidden(_view), empty.IsHidden(_view)));
+        }
+
+        [Fact]
+        public void Clear_resets_the_overrides_of_the_shapes_in_the_view()
+        {
+            var shape = Shape(2.0);
             var fill = new FillPatternElement(_doc, "Сплошная заливка", isSolidFill: true);
-            TestModel.InTransaction(_doc, () => _view.SetElementOverrides(bar.Id,
+            TestModel.InTransaction(_doc, () => _view.SetElementOverrides(shape.Id,
                 new OverrideGraphicSettings().SetSurfaceForegroundPatternId(fill.Id).SetSurfaceForegroundPatternColor(new Color(255, 0, 0))));
 
             new ClearOverridesHandler().Execute(_uiApp);
 
-            var ogs = _view.GetElementOverrides(bar.Id);
+            var ogs = _view.GetElementOverrides(shape.Id);
             Assert.Null(ogs.SurfaceForegroundPatternColor);
             Assert.Equal(ElementId.InvalidElementId, ogs.SurfaceForegroundPatternId);
         }
@@ -76,9 +88,8 @@ namespace QuaviBex.Tests
         [Fact]
         public void Scale_term_area_and_parameter_reading()
         {
-            TestModel.BindProjectParameter(_doc, "Lira.AS2.Прочность", SpecTypeId.String.Text, BuiltInCategory.OST_Entourage);
-            var symbol = new FamilySymbol(_doc, BuiltInCategory.OST_Entourage, "Антураж", "Точка");
-            var e = Entourage(symbol, 1.0);
+            TestModel.BindProjectParameter(_doc, "Lira.AS2.Прочность", SpecTypeId.String.Text, BuiltInCategory.OST_GenericModel);
+            var e = Shape(1.0);
 
             Assert.Equal(5.655, new ScaleTerm { S = 200, D = 12 }.AreaCm2PerM, 3);
             Assert.Null(HideByRowHandler.GetDoubleParameter(e, "Lira.AS2.Прочность"));
@@ -89,18 +100,13 @@ namespace QuaviBex.Tests
             Assert.Null(HideByRowHandler.GetDoubleParameter(e, "Lira.AS2.Прочность"));
         }
 
-        private FamilyInstance Entourage(FamilySymbol symbol, double value)
+        /// <summary>A Generic Model DirectShape as 006 makes it, its value set (or, for null, left empty).</summary>
+        private DirectShape Shape(double? value)
         {
-            var e = new FamilyInstance(_doc, symbol, XYZ.Zero, 1, 1, 1);
-            TestModel.InTransaction(_doc, () => e.LookupParameter(Param).Set(value));
-            return e;
-        }
-
-        private Rebar Bar(double value)
-        {
-            var bar = new Rebar(_doc, new[] { Line.CreateBound(XYZ.Zero, new XYZ(5, 0, 0)) });
-            TestModel.InTransaction(_doc, () => bar.LookupParameter(Param).Set(value));
-            return bar;
+            var ds = TestModel.AddDirectShape(_doc, TestModel.Rect(0, 0, 1, 1, 0));
+            if (value.HasValue)
+                TestModel.InTransaction(_doc, () => ds.LookupParameter(Param).Set(value.Value));
+            return ds;
         }
     }
 }
