@@ -81,7 +81,7 @@ namespace CreateSections
         }
 
         /// <summary>
-        /// Горизонтальный вид на середине высоты балки, полная глубина backClearance мм.
+        /// Горизонтальный вид на середине высоты балки; глубина backClearance мм, но не меньше 600 мм в каждую сторону (SectionBoxFitter).
         /// </summary>
         public static View CreateBeamPlan(Document doc, ElementId sectionTypeId, FamilyInstance beam, string name, TemplateWithOffsets tpl = null, double backClearance = 50)
         {

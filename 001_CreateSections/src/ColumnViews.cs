@@ -68,7 +68,7 @@ namespace CreateSections
         private static View CreateHorizontal(Document doc, ElementId sectionTypeId, FamilyInstance column, XYZ origin, string name, TemplateWithOffsets tpl)
         {
             var A = Utilits.BuildPlanFrame(origin, HorizontalHand(column), true);
-            // 50 mm in total, as for the wall's horizontal view.
+            // 50 mm asked for in total; SectionBoxFitter raises it to its 600 mm minimum each way.
             var bb = SectionBoxFitter.BuildHorizontalBoxFromVertices(
                 GeomVerts.GetWorldVertices(column),
                 A,

@@ -359,7 +359,7 @@ namespace CreateSections
                     // The duplicated schedule keeps its generated name when the template is blank
                     // or resolves to whitespace.
                     if (!string.IsNullOrWhiteSpace(viewName))
-                        vs.Name = viewName;
+                        Utilits.TryRenameSafe(doc, vs, viewName);
 
                     Utilits.ApplyScheduleParameters(vs, scheduleParameters);
                     schedules.Add(vs);

@@ -35,7 +35,9 @@ namespace UserCabinet
             try
             {
                 if (!QuaviBexRuntime.TryGetContext(typeof(RuntimeSnapshot).Assembly, out var context) || context?.Host?.License == null)
+                {
                     return NotActivated("Плагин запущен без лицензии QuaviBex Loader.");
+                }
 
                 var host = context.Host;
                 var license = host.License;
@@ -68,7 +70,9 @@ namespace UserCabinet
         {
             var ticket = result?.Ticket;
             if (ticket == null)
+            {
                 return Load();
+            }
 
             var years = ticket.RevitYears ?? new System.Collections.Generic.List<int>();
             return new RuntimeSnapshot

@@ -31,9 +31,13 @@ namespace UserCabinet
             {
                 var path = Path.Combine(Path.GetDirectoryName(typeof(UserCabinetManifestLoader).Assembly.Location) ?? string.Empty, FileName);
                 if (File.Exists(path))
+                {
                     file = JsonConvert.DeserializeObject<ManifestFile>(File.ReadAllText(path));
+                }
                 else
+                {
                     problem = "Манифест поставки не найден";
+                }
             }
             catch (Exception)
             {

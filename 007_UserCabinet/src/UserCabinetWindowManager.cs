@@ -16,7 +16,9 @@ namespace UserCabinet
             if (_window != null)
             {
                 if (_window.WindowState == WindowState.Minimized)
+                {
                     _window.WindowState = WindowState.Normal;
+                }
                 _window.Activate();
                 return;
             }

@@ -1,5 +1,5 @@
-// The hosts' part, as Revit and the QuaviBex loader would do it: a stand-in Revit session with a small model,
-// and each plug-in's App and commands started in it. No runtime context is registered (no loader is here),
+// The hosts' part, as Revit and the QuaviBex loader would do it: a stand-in Revit session with an empty document
+// and its view, and each plug-in's App and commands started in it. No runtime context is registered (no loader is here),
 // so each answers with its licence refusal, or reports that it needs WPF, which this machine lacks.
 using System;
 using Autodesk.Revit.DB;
@@ -11,7 +11,7 @@ namespace RevitHost
     {
         private static void Main()
         {
-            var doc = BuildModel();
+            var doc = new Document();
             var uiApp = new UIApplication(doc);
             uiApp.ActiveUIDocument.ActiveView = new View(doc, "План 1");
 
@@ -27,28 +27,6 @@ namespace RevitHost
             Run("006 DirectShape из CSV", new RevitDirectShape.ShowWindowCommand(), uiApp);
             Run("007 Личный кабинет", new UserCabinet.ShowPaneCommand(), uiApp);
             Run("008 View Design", new QuaviBex.Dimensions.Command(), uiApp);
-        }
-
-        /// <summary>A level, a wall on it, a slab over it and a DirectShape on the slab.</summary>
-        private static Document BuildModel()
-        {
-            var doc = new Document("RevitHost");
-            var level = new Level(doc, "Уровень 1", 0);
-            new Wall(doc, Line.CreateBound(new XYZ(0, 0, 0), new XYZ(20, 0, 0)), 0.656, 10, level);
-            new Floor(doc, new[] { new XYZ(0, 0, 10), new XYZ(20, 0, 10), new XYZ(20, 15, 10), new XYZ(0, 15, 10) }, 0.656);
-            using (var t = new Transaction(doc, "DirectShape"))
-            {
-                t.Start();
-                var ds = DirectShape.CreateElement(doc, new ElementId(BuiltInCategory.OST_GenericModel));
-                var loop = new CurveLoop();
-                loop.Append(Line.CreateBound(new XYZ(1, 1, 10), new XYZ(3, 1, 10)));
-                loop.Append(Line.CreateBound(new XYZ(3, 1, 10), new XYZ(3, 3, 10)));
-                loop.Append(Line.CreateBound(new XYZ(3, 3, 10), new XYZ(1, 3, 10)));
-                loop.Append(Line.CreateBound(new XYZ(1, 3, 10), new XYZ(1, 1, 10)));
-                ds.SetShape(new GeometryObject[] { GeometryCreationUtilities.CreateExtrusionGeometry(new[] { loop }, XYZ.BasisZ, 0.00656168) });
-                t.Commit();
-            }
-            return doc;
         }
 
         private static void Run(string name, IExternalCommand command, UIApplication uiApp)

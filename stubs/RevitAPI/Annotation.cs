@@ -28,9 +28,7 @@ namespace Autodesk.Revit.DB
     public class ReferenceArray : IEnumerable
     {
         private readonly List<Reference> _items = new List<Reference>();
-        public int Size => _items.Count;
         public void Append(Reference reference) => _items.Add(reference);
-        public Reference get_Item(int index) => _items[index];
         public IEnumerator GetEnumerator() => _items.GetEnumerator();
     }
 
@@ -58,18 +56,14 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    /// <summary>A linear dimension: its line in the view and the references it measures.</summary>
+    /// <summary>A linear dimension in the view.</summary>
     public class Dimension : TypedAnnotation
     {
-        internal Dimension(Document document, View view, Line line, IEnumerable<Reference> references, ElementId typeId)
+        internal Dimension(Document document, View view, ElementId typeId)
             : base(document, BuiltInCategory.OST_Dimensions, view, typeId)
         {
-            Curve = line;
-            References = references.ToList();
         }
 
-        public Curve Curve { get; }
-        public IList<Reference> References { get; }
         public DimensionType DimensionType => Document.GetElement(GetTypeId()) as DimensionType;
     }
 
@@ -85,7 +79,6 @@ namespace Autodesk.Revit.DB
 
         public Reference Reference { get; }
         public XYZ Origin { get; }
-        public SpotDimensionType SpotDimensionType => Document.GetElement(GetTypeId()) as SpotDimensionType;
     }
 
     public enum TagMode { TM_ADDBY_CATEGORY = 0, TM_ADDBY_MULTICATEGORY = 1, TM_ADDBY_MATERIAL = 2 }
@@ -142,7 +135,7 @@ namespace Autodesk.Revit.Creation
             }
             var type = new FilteredElementCollector(_document).OfClass(typeof(DimensionType)).Cast<DimensionType>()
                 .FirstOrDefault(t => t.StyleType == DimensionStyleType.Linear);
-            return new Dimension(_document, view, line, refs, type?.Id);
+            return new Dimension(_document, view, type?.Id);
         }
 
         /// <summary>A spot elevation at origin on a face of an element.</summary>

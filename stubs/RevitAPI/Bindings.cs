@@ -16,7 +16,7 @@ namespace Autodesk.Revit.DB
 
         public Binding this[Definition key] => _entries.FirstOrDefault(e => e.Key.Equals(key)).Value;
 
-        public bool Contains(Definition key) => _entries.Any(e => e.Key.Equals(key));
+        internal bool Contains(Definition key) => _entries.Any(e => e.Key.Equals(key));
 
         public DefinitionBindingMapIterator ForwardIterator() => new DefinitionBindingMapIterator(_entries.ToList());
 
@@ -96,12 +96,12 @@ namespace Autodesk.Revit.DB
     public abstract class ElementBinding : Binding
     {
         protected ElementBinding(CategorySet categories) { Categories = categories; }
-        public CategorySet Categories { get; set; }
+        public CategorySet Categories { get; }
     }
 
     public class InstanceBinding : ElementBinding
     {
-        public InstanceBinding(CategorySet categories) : base(categories) { }
+        internal InstanceBinding(CategorySet categories) : base(categories) { }
     }
 
     public class CategorySet : IEnumerable
@@ -120,8 +120,8 @@ namespace Autodesk.Revit.DB
     /// <summary>A spec, unit or group id such as "autodesk.spec:spec.string.text-2.0.0".</summary>
     public class ForgeTypeId : IEquatable<ForgeTypeId>
     {
-        public ForgeTypeId(string typeId) { TypeId = typeId ?? string.Empty; }
-        public string TypeId { get; }
+        internal ForgeTypeId(string typeId) { TypeId = typeId ?? string.Empty; }
+        internal string TypeId { get; }
         public bool Equals(ForgeTypeId other) => other is not null && other.TypeId == TypeId;
         public override bool Equals(object obj) => Equals(obj as ForgeTypeId);
         public override int GetHashCode() => TypeId.GetHashCode();

@@ -14,33 +14,20 @@ namespace Autodesk.Revit.DB
         internal readonly Dictionary<BuiltInCategory, Category> Categories = new Dictionary<BuiltInCategory, Category>();
         internal Transaction OpenTransaction;
 
-        public Document(string title = "Project")
+        public Document()
         {
-            Title = title;
             ParameterBindings = new BindingMap(this);
         }
 
-        public string Title { get; }
         public BindingMap ParameterBindings { get; }
         public View ActiveView { get; internal set; }
 
         public Element GetElement(ElementId id) => id != null && _elements.TryGetValue(id.Value, out var e) ? e : null;
-        public Element GetElement(Reference reference) => reference == null ? null : GetElement(reference.ElementId);
 
         public void Regenerate() { }
 
         /// <summary>The stand-in keeps no default types, so there is none for any group.</summary>
         public ElementId GetDefaultElementTypeId(ElementTypeGroup defaultTypeId) => ElementId.InvalidElementId;
-
-        public ICollection<ElementId> Delete(ElementId elementId)
-        {
-            EnsureModifiable();
-            var e = GetElement(elementId);
-            if (e == null) throw new Autodesk.Revit.Exceptions.ArgumentException("The element does not exist in the document.");
-            _elements.Remove(elementId.Value);
-            OnRollBack(() => _elements[elementId.Value] = e);
-            return new List<ElementId> { elementId };
-        }
 
         internal IEnumerable<Element> Elements => _elements.Values.OrderBy(e => e.Id.Value).ToList();
 
@@ -83,10 +70,7 @@ namespace Autodesk.Revit.DB
         public Transaction(Document document, string name)
         {
             _document = document;
-            Name = name;
         }
-
-        public string Name { get; }
 
         public TransactionStatus Start()
         {

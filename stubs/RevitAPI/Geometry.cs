@@ -11,7 +11,6 @@ namespace Autodesk.Revit.DB
 {
     public class XYZ
     {
-        public XYZ() : this(0, 0, 0) { }
         public XYZ(double x, double y, double z) { X = x; Y = y; Z = z; }
 
         public double X { get; }
@@ -23,18 +22,17 @@ namespace Autodesk.Revit.DB
         public static XYZ BasisY => new XYZ(0, 1, 0);
         public static XYZ BasisZ => new XYZ(0, 0, 1);
 
-        public XYZ Add(XYZ v) => new XYZ(X + v.X, Y + v.Y, Z + v.Z);
-        public XYZ Subtract(XYZ v) => new XYZ(X - v.X, Y - v.Y, Z - v.Z);
+        internal XYZ Add(XYZ v) => new XYZ(X + v.X, Y + v.Y, Z + v.Z);
+        internal XYZ Subtract(XYZ v) => new XYZ(X - v.X, Y - v.Y, Z - v.Z);
         public XYZ Multiply(double k) => new XYZ(X * k, Y * k, Z * k);
-        public XYZ Divide(double k) => new XYZ(X / k, Y / k, Z / k);
+        internal XYZ Divide(double k) => new XYZ(X / k, Y / k, Z / k);
         public XYZ Negate() => new XYZ(-X, -Y, -Z);
         public double DotProduct(XYZ v) => X * v.X + Y * v.Y + Z * v.Z;
         public XYZ CrossProduct(XYZ v) => new XYZ(Y * v.Z - Z * v.Y, Z * v.X - X * v.Z, X * v.Y - Y * v.X);
         public double GetLength() => Math.Sqrt(X * X + Y * Y + Z * Z);
         public double DistanceTo(XYZ p) => Subtract(p).GetLength();
         public bool IsZeroLength() => GetLength() < 1e-9;
-        public bool IsAlmostEqualTo(XYZ p) => IsAlmostEqualTo(p, 1e-9);
-        public bool IsAlmostEqualTo(XYZ p, double tolerance) => DistanceTo(p) <= tolerance;
+        public bool IsAlmostEqualTo(XYZ p) => DistanceTo(p) <= 1e-9;
 
         public XYZ Normalize()
         {
@@ -44,7 +42,6 @@ namespace Autodesk.Revit.DB
 
         public static XYZ operator +(XYZ a, XYZ b) => a.Add(b);
         public static XYZ operator -(XYZ a, XYZ b) => a.Subtract(b);
-        public static XYZ operator -(XYZ a) => a.Negate();
         public static XYZ operator *(XYZ a, double k) => a.Multiply(k);
         public static XYZ operator *(double k, XYZ a) => a.Multiply(k);
         public static XYZ operator /(XYZ a, double k) => a.Divide(k);
@@ -71,7 +68,7 @@ namespace Autodesk.Revit.DB
         public XYZ BasisZ { get; set; } = XYZ.BasisZ;
 
         public XYZ OfPoint(XYZ p) => Origin + OfVector(p);
-        public XYZ OfVector(XYZ v) => BasisX * v.X + BasisY * v.Y + BasisZ * v.Z;
+        internal XYZ OfVector(XYZ v) => BasisX * v.X + BasisY * v.Y + BasisZ * v.Z;
 
         public Transform Multiply(Transform right) => new Transform
         {
@@ -127,7 +124,7 @@ namespace Autodesk.Revit.DB
     public class GeometryElement : GeometryObject, IEnumerable<GeometryObject>
     {
         private readonly List<GeometryObject> _items;
-        public GeometryElement(IEnumerable<GeometryObject> items) { _items = items.ToList(); }
+        internal GeometryElement(IEnumerable<GeometryObject> items) { _items = items.ToList(); }
         public IEnumerator<GeometryObject> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -137,7 +134,7 @@ namespace Autodesk.Revit.DB
     {
         private readonly GeometryElement _symbolGeometry;
 
-        public GeometryInstance(GeometryElement symbolGeometry, Transform transform)
+        internal GeometryInstance(GeometryElement symbolGeometry, Transform transform)
         {
             _symbolGeometry = symbolGeometry;
             Transform = transform;
@@ -202,7 +199,6 @@ namespace Autodesk.Revit.DB
         }
 
         public XYZ Direction => (_p1 - _p0).Normalize();
-        public XYZ Origin => _p0;
         public override double Length => _p0.DistanceTo(_p1);
         public override XYZ GetEndPoint(int index) => index == 0 ? _p0 : _p1;
         public override double GetEndParameter(int index) => index == 0 ? 0.0 : Length;
@@ -233,7 +229,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<XYZ> _points;
         private PolyLine(IEnumerable<XYZ> points) { _points = points.ToList(); }
-        public static PolyLine Create(IList<XYZ> coordinates) => new PolyLine(coordinates);
         public IList<XYZ> GetCoordinates() => _points.ToList();
     }
 
@@ -325,7 +320,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<EdgeArray> _items;
         internal EdgeArrayArray(params EdgeArray[] items) { _items = items.ToList(); }
-        public int Size => _items.Count;
         public IEnumerator GetEnumerator() => _items.GetEnumerator();
     }
 
@@ -467,13 +461,13 @@ namespace Autodesk.Revit.DB
 
     public class LocationCurve : Location
     {
-        public LocationCurve(Curve curve) { Curve = curve; }
+        internal LocationCurve(Curve curve) { Curve = curve; }
         public Curve Curve { get; }
     }
 
     public class LocationPoint : Location
     {
-        public LocationPoint(XYZ point) { Point = point; }
+        internal LocationPoint(XYZ point) { Point = point; }
         public XYZ Point { get; }
     }
 }

@@ -11,18 +11,16 @@ namespace Autodesk.Revit.DB
         public byte Blue { get; }
     }
 
-    /// <summary>What a view draws differently for one element: surface pattern, its colour and transparency.</summary>
+    /// <summary>What a view draws differently for one element: its surface pattern and that pattern's colour.</summary>
     public class OverrideGraphicSettings
     {
-        public bool IsSurfaceForegroundPatternVisible { get; private set; } = true;
         public ElementId SurfaceForegroundPatternId { get; private set; } = ElementId.InvalidElementId;
         public Color SurfaceForegroundPatternColor { get; private set; }
-        public int Transparency { get; private set; }
 
-        public OverrideGraphicSettings SetSurfaceForegroundPatternVisible(bool visible) { IsSurfaceForegroundPatternVisible = visible; return this; }
+        public OverrideGraphicSettings SetSurfaceForegroundPatternVisible(bool visible) => this;
         public OverrideGraphicSettings SetSurfaceForegroundPatternId(ElementId fillPatternId) { SurfaceForegroundPatternId = fillPatternId; return this; }
         public OverrideGraphicSettings SetSurfaceForegroundPatternColor(Color color) { SurfaceForegroundPatternColor = color; return this; }
-        public OverrideGraphicSettings SetSurfaceTransparency(int transparency) { Transparency = transparency; return this; }
+        public OverrideGraphicSettings SetSurfaceTransparency(int transparency) => this;
     }
 
     public class FillPattern

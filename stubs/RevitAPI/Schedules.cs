@@ -30,7 +30,7 @@ namespace Autodesk.Revit.DB
         internal readonly List<ScheduleField> Fields = new List<ScheduleField>();
         internal readonly List<ScheduleFilter> Filters = new List<ScheduleFilter>();
 
-        public int GetFieldCount() => Fields.Count;
+        internal int GetFieldCount() => Fields.Count;
         public ScheduleField GetField(ScheduleFieldId fieldId) => Fields.FirstOrDefault(f => f.FieldId.IntegerValue == fieldId.IntegerValue);
         public int GetFilterCount() => Filters.Count;
         public ScheduleFilter GetFilter(int index) => Filters[index].Copy();
@@ -54,16 +54,16 @@ namespace Autodesk.Revit.DB
 
     public class ScheduleFieldId
     {
-        public ScheduleFieldId(int id) { IntegerValue = id; }
-        public int IntegerValue { get; }
+        internal ScheduleFieldId(int id) { IntegerValue = id; }
+        internal int IntegerValue { get; }
     }
 
     public class ScheduleField
     {
         private readonly string _name;
         internal ScheduleField(ScheduleFieldId fieldId, string name) { FieldId = fieldId; _name = name; ColumnHeading = name; }
-        public ScheduleFieldId FieldId { get; }
-        public string ColumnHeading { get; set; }
+        internal ScheduleFieldId FieldId { get; }
+        public string ColumnHeading { get; }
         public string GetName() => _name;
     }
 
@@ -73,7 +73,7 @@ namespace Autodesk.Revit.DB
     {
         private object _value;
 
-        public ScheduleFilter(ScheduleFieldId fieldId, ScheduleFilterType filterType, string value)
+        internal ScheduleFilter(ScheduleFieldId fieldId, ScheduleFilterType filterType, string value)
         {
             FieldId = fieldId;
             _value = value;
@@ -102,7 +102,7 @@ namespace Autodesk.Revit.DB
             _point = point;
         }
 
-        public ElementId ScheduleId { get; }
+        internal ElementId ScheduleId { get; }
 
         public XYZ Point
         {

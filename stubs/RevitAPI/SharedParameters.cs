@@ -34,7 +34,7 @@ namespace Autodesk.Revit.DB
 {
     public partial class Definition
     {
-        public ForgeTypeId GetDataType() => Spec;
+        internal ForgeTypeId GetDataType() => Spec;
     }
 
     public class ExternalDefinition : Definition
@@ -46,8 +46,8 @@ namespace Autodesk.Revit.DB
             Visible = visible;
         }
 
-        public Guid GUID { get; }
-        public bool Visible { get; }
+        internal Guid GUID { get; }
+        internal bool Visible { get; }
 
         public override bool Equals(object obj) => obj is ExternalDefinition d && d.GUID == GUID;
         public override int GetHashCode() => GUID.GetHashCode();
@@ -56,10 +56,10 @@ namespace Autodesk.Revit.DB
     public class ExternalDefinitionCreationOptions
     {
         public ExternalDefinitionCreationOptions(string name, ForgeTypeId dataType) { Name = name; Type = dataType; }
-        public string Name { get; }
-        public ForgeTypeId Type { get; }
-        public bool Visible { get; set; } = true;
-        public Guid GUID { get; set; } = Guid.NewGuid();
+        internal string Name { get; }
+        internal ForgeTypeId Type { get; }
+        public bool Visible { internal get; set; } = true;
+        internal Guid GUID { get; } = Guid.NewGuid();
     }
 
     public class DefinitionFile
@@ -78,7 +78,7 @@ namespace Autodesk.Revit.DB
             }
         }
 
-        public string Filename { get; }
+        internal string Filename { get; }
         public DefinitionGroups Groups { get; }
 
         internal void Save()
@@ -129,7 +129,7 @@ namespace Autodesk.Revit.DB
             Definitions = new Definitions(file, this);
         }
 
-        public string Name { get; }
+        internal string Name { get; }
         public Definitions Definitions { get; }
     }
 

@@ -32,10 +32,10 @@ namespace Autodesk.Revit.DB
         public ViewType ViewType { get; }
         public bool IsTemplate { get; set; }
         public virtual bool CanBePrinted => !IsTemplate && ViewType != ViewType.ProjectBrowser && ViewType != ViewType.SystemBrowser;
-        public int Scale { get; set; } = 50;
-        public ViewDetailLevel DetailLevel { get; set; } = ViewDetailLevel.Fine;
-        public BoundingBoxXYZ CropBox { get; set; } = new BoundingBoxXYZ();
-        public bool CropBoxActive { get; set; }
+        internal int Scale { get; set; } = 50;
+        public ViewDetailLevel DetailLevel { get; } = ViewDetailLevel.Fine;
+        public BoundingBoxXYZ CropBox { get; internal set; } = new BoundingBoxXYZ();
+        public bool CropBoxActive { get; internal set; }
         public XYZ ViewDirection => CropBox.Transform.BasisZ;
         public XYZ RightDirection => CropBox.Transform.BasisX;
         public XYZ UpDirection => CropBox.Transform.BasisY;
@@ -160,14 +160,14 @@ namespace Autodesk.Revit.DB
 
     public class BoundingBoxUV
     {
-        public BoundingBoxUV(double minU, double minV, double maxU, double maxV) { Min = new UV(minU, minV); Max = new UV(maxU, maxV); }
+        internal BoundingBoxUV(double minU, double minV, double maxU, double maxV) { Min = new UV(minU, minV); Max = new UV(maxU, maxV); }
         public UV Min { get; }
         public UV Max { get; }
     }
 
     public class Outline
     {
-        public Outline(XYZ minimumPoint, XYZ maximumPoint) { MinimumPoint = minimumPoint; MaximumPoint = maximumPoint; }
+        internal Outline(XYZ minimumPoint, XYZ maximumPoint) { MinimumPoint = minimumPoint; MaximumPoint = maximumPoint; }
         public XYZ MinimumPoint { get; }
         public XYZ MaximumPoint { get; }
     }
@@ -186,7 +186,7 @@ namespace Autodesk.Revit.DB
         }
 
         public ElementId SheetId { get; }
-        public ElementId ViewId { get; }
+        internal ElementId ViewId { get; }
 
         /// <summary>A view that is not a sheet, schedule or template, and on no sheet yet.</summary>
         public static bool CanAddViewToSheet(Document document, ElementId viewSheetId, ElementId viewId) =>

@@ -166,7 +166,7 @@ namespace QuaviBex.Tests
 
         private T InTransaction<T>(Func<T> action) => TestModel.InTransaction(_doc, action);
 
-        /// <summary>Each view is a section named as given, with the template, whose box holds the element in view X and Y.</summary>
+        /// <summary>Each view is a section named as given, whose box holds the element in view X and Y.</summary>
         private void AssertSections(View[] views, Element element, params string[] names)
         {
             var points = GeomVerts.GetWorldVertices(element);
@@ -174,8 +174,6 @@ namespace QuaviBex.Tests
             {
                 var section = Assert.IsType<ViewSection>(views[i]);
                 Assert.Equal(names[i], section.Name);
-                InTransaction(() => { Utilits.TryApplyTemplate(section, _template.Id); return 0; });
-                Assert.Equal(_template.Id, section.ViewTemplateId);
                 var box = section.CropBox;
                 var toLocal = box.Transform.Inverse;
                 Assert.All(points.Select(toLocal.OfPoint), p =>

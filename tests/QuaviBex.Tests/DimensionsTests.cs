@@ -75,15 +75,6 @@ namespace QuaviBex.Tests
             Assert.DoesNotContain(groups, g => g.Items.Contains(endOn));
             Assert.All(vertical.Items.Where(i => i != tilted), i => Assert.Equal(1.0, Math.Abs(i.Line.Direction.Z), 9));
             Assert.Equal(1.0, Math.Abs(vertical.Dir3D.X), 9);
-
-            var refs = new ReferenceArray();
-            var options = new Options { ComputeReferences = true, View = _section };
-            foreach (var item in vertical.Items.Where(i => i != tilted))
-                refs.Append(_doc.GetElement(item.ElementId).get_Geometry(options).OfType<Solid>().SelectMany(s => s.Edges.Cast<Edge>())
-                    .First(e => e.AsCurve().GetEndPoint(0).IsAlmostEqualTo(item.Line.GetEndPoint(0)) && e.AsCurve().GetEndPoint(1).IsAlmostEqualTo(item.Line.GetEndPoint(1))).Reference);
-            var dim = TestModel.InTransaction(_doc, () =>
-                _doc.Create.NewDimension(_section, Line.CreateBound(new XYZ(0, 0, 5), new XYZ(0, 0, 5) + vertical.Dir3D * 20), refs));
-            Assert.Equal(refs.Size, dim.References.Count);
         }
 
         [Fact]

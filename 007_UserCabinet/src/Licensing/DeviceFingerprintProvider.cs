@@ -11,7 +11,7 @@ namespace QuaviBex.Licensing
     public static class DeviceFingerprintProvider
     {
         /// <summary>
-        /// A salted SHA-256 of the machine's identifiers (name, processor count, OS platform and architecture),
+        /// A salted SHA-256 of the machine's identifiers (name, OS platform and architecture),
         /// as hex: the same for the same machine and salt, another for another salt.
         /// </summary>
         public static string BuildDeviceId(string salt)
@@ -19,11 +19,12 @@ namespace QuaviBex.Licensing
             var identifiers = string.Join("|",
                 salt ?? string.Empty,
                 Environment.MachineName,
-                Environment.ProcessorCount,
                 Environment.OSVersion.Platform,
                 RuntimeInformation.OSArchitecture);
             using (var sha = SHA256.Create())
+            {
                 return Convert.ToHexString(sha.ComputeHash(Encoding.UTF8.GetBytes(identifiers))).ToLowerInvariant();
+            }
         }
 
         /// <summary>The machine's name, as its user knows it.</summary>

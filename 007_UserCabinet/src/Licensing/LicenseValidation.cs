@@ -19,9 +19,13 @@ namespace QuaviBex.Licensing
         public static void VerifySignatureOrThrow(LicenseTicket ticket)
         {
             if (ticket == null)
+            {
                 throw new InvalidOperationException("Сервер не вернул лицензию.");
+            }
             if (string.IsNullOrWhiteSpace(ticket.Signature))
+            {
                 throw new InvalidOperationException("Лицензия не подписана.");
+            }
 
             byte[] signature;
             try
@@ -34,13 +38,17 @@ namespace QuaviBex.Licensing
             }
 
             if (ProductPublicKey.Length == 0)
+            {
                 throw new InvalidOperationException("Подпись лицензии не может быть проверена: в этой сборке нет открытого ключа QuaviBex.");
+            }
 
             using (var rsa = RSA.Create())
             {
                 rsa.ImportSubjectPublicKeyInfo(ProductPublicKey, out _);
                 if (!rsa.VerifyData(SignedPayload(ticket), signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1))
+                {
                     throw new InvalidOperationException("Подпись лицензии недействительна: лицензия изменена или выдана не QuaviBex.");
+                }
             }
         }
 

@@ -39,7 +39,7 @@ namespace Autodesk.Revit.UI
                 throw new Autodesk.Revit.Exceptions.ArgumentException("A dockable pane with this id is already registered.");
             var data = new DockablePaneProviderData();
             provider.SetupDockablePane(data);
-            Panes[id.Guid] = new DockablePane(title, data.VisibleByDefault);
+            Panes[id.Guid] = new DockablePane(data.VisibleByDefault);
         }
     }
 
@@ -59,28 +59,20 @@ namespace Autodesk.Revit.UI
 
     public abstract class RibbonItemData
     {
-        protected RibbonItemData(string name) { Name = name; }
-        public string Name { get; }
+        protected RibbonItemData(string name) { }
         internal abstract RibbonItem CreateItem();
     }
 
     public abstract class ButtonData : RibbonItemData
     {
-        protected ButtonData(string name, string text) : base(name) { Text = text; }
-        public string Text { get; }
+        protected ButtonData(string name, string text) : base(name) { }
     }
 
     public class PushButtonData : ButtonData
     {
-        public PushButtonData(string name, string text, string assemblyName, string className) : base(name, text)
-        {
-            AssemblyName = assemblyName;
-            ClassName = className;
-        }
+        public PushButtonData(string name, string text, string assemblyName, string className) : base(name, text) { }
 
-        public string AssemblyName { get; }
-        public string ClassName { get; }
-        internal override RibbonItem CreateItem() => new PushButton(this);
+        internal override RibbonItem CreateItem() => new PushButton();
     }
 
     public class RibbonItem
@@ -97,8 +89,7 @@ namespace Autodesk.Revit.UI
 
     public class PushButton : RibbonButton
     {
-        internal PushButton(PushButtonData data) { ClassName = data.ClassName; }
-        public string ClassName { get; }
+        internal PushButton() { }
     }
 
     public class DockablePaneId
@@ -129,8 +120,7 @@ namespace Autodesk.Revit.UI
     public class DockablePane
     {
         private bool _shown;
-        internal DockablePane(string title, bool shown) { Title = title; _shown = shown; }
-        public string Title { get; }
+        internal DockablePane(bool shown) { _shown = shown; }
         public bool IsShown() => _shown;
         public void Show() => _shown = true;
         public void Hide() => _shown = false;
