@@ -37,10 +37,11 @@ namespace RevitDirectShape
             }
 
             // UTF-8 when the file is valid UTF-8, else code page 1251, as Excel saves CSV on a Russian Windows.
-            Encoding encoding = new UTF8Encoding(false, true);
-            try { encoding.GetCharCount(File.ReadAllBytes(path)); }
-            catch (DecoderFallbackException) { encoding = Encoding.GetEncoding(1251); }
-            var lines = File.ReadAllLines(path, encoding);
+            var bytes = File.ReadAllBytes(path);
+            string content;
+            try { content = new UTF8Encoding(false, true).GetString(bytes); }
+            catch (DecoderFallbackException) { content = Encoding.GetEncoding(1251).GetString(bytes); }
+            var lines = content.Split(new[] { "\r\n", "\n" }, StringSplitOptions.None);
             for (int i = 1; i < lines.Length; i++)
             {
                 var text = lines[i];
