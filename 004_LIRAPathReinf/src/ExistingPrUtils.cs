@@ -47,15 +47,8 @@ namespace LIRA_PathReinf
                 var hostNormal = GetHostPlaneNormal(doc, pr) ?? XYZ.BasisZ;
                 var tangent = (p1 - p0).Normalize();
                 var barsDir = tangent.CrossProduct(hostNormal).Normalize();
-                // The bars lie on the side of the path where the bounding-box centre of its
-                // RebarInSystem falls, as Recolors finds it; barsDir is turned to that side.
-                foreach (var depId in pr.GetDependentElements(new ElementClassFilter(typeof(RebarInSystem))))
-                {
-                    var bb = (doc.GetElement(depId) as RebarInSystem)?.get_BoundingBox(view);
-                    if (bb == null) continue;
-                    var dv = ((bb.Min + bb.Max) * 0.5 - origin).DotProduct(barsDir);
-                    if (Math.Abs(dv) > 1e-6) { if (dv < 0.0) barsDir = barsDir.Negate(); break; }
-                }
+                // barsDir is turned to the side the path's own bars lie on.
+                if (BarsSideSign(doc, view, pr, origin, barsDir) < 0) barsDir = barsDir.Negate();
 
                 var hostIdParam = pr.get_Parameter(BuiltInParameter.HOST_ID_PARAM);
                 var hostId = hostIdParam?.AsElementId() ?? ElementId.InvalidElementId;
@@ -75,6 +68,22 @@ namespace LIRA_PathReinf
                 });
             }
             return list;
+        }
+
+        /// <summary>
+        /// The side of the path, along dir, where the bounding-box centre of its first off-path
+        /// RebarInSystem falls: +1 or −1, or null when no bar set tells.
+        /// </summary>
+        internal static int? BarsSideSign(Document doc, View view, PathReinforcement pr, XYZ origin, XYZ dir)
+        {
+            foreach (var depId in pr.GetDependentElements(new ElementClassFilter(typeof(RebarInSystem))))
+            {
+                var bb = (doc.GetElement(depId) as RebarInSystem)?.get_BoundingBox(view);
+                if (bb == null) continue;
+                var dv = ((bb.Min + bb.Max) * 0.5 - origin).DotProduct(dir);
+                if (Math.Abs(dv) > 1e-6) return dv > 0.0 ? +1 : -1;
+            }
+            return null;
         }
 
         /// <summary>

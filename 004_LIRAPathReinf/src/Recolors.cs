@@ -313,18 +313,7 @@ namespace LIRA_PathReinf
                 var hostId = pr.get_Parameter(BuiltInParameter.HOST_ID_PARAM)?.AsElementId() ?? ElementId.InvalidElementId;
 
                 // Определяем сторону стержней по фактическому набору (если найден)
-                int sideSign = -1;
-                foreach (var depId in pr.GetDependentElements(
-                         new ElementClassFilter(typeof(RebarInSystem))))
-                {
-                    if (!(doc.GetElement(depId) is RebarInSystem rebar)) continue;
-                    var bb = rebar.get_BoundingBox(view);
-                    if (bb == null) continue;
-
-                    var center = (bb.Min + bb.Max) * 0.5;
-                    var dv = (center - origin).DotProduct(W);
-                    if (Math.Abs(dv) > 1e-6) { sideSign = (dv > 0.0) ? +1 : -1; break; }
-                }
+                int sideSign = ExistingPrUtils.BarsSideSign(doc, view, pr, origin, W) ?? -1;
 
                 int D_mm = GetBarDiaMm(doc, pr);
                 int S_mm = GetSpacingMm(pr);
