@@ -20,12 +20,12 @@ namespace CreateSections
                 return 0;
 
             int cnt = 0;
-            View vAlong = (tpl?.Along?.Enabled ?? true) ? CreateBeamAlong(doc, sectionTypeId, beam, $"B{beam.Id.ValueToLong()}_{tag}_Вдоль", tpl.Along) : null;
-            if (vAlong != null) { Utilits.TryApplyTemplate(vAlong, tpl.Along.TemplateId); cnt++; }
-            View vCut = (tpl?.Across?.Enabled ?? true) ? CreateBeamCut(doc, sectionTypeId, beam, $"B{beam.Id.ValueToLong()}_{tag}_Сечение", tpl.Across, 0) : null;
-            if (vCut != null) { Utilits.TryApplyTemplate(vCut, tpl.Across.TemplateId); cnt++; }
-            View vPlan = (tpl?.Plan?.Enabled ?? true) ? CreateBeamPlan(doc, sectionTypeId, beam, $"B{beam.Id.ValueToLong()}_{tag}_Горизонт", tpl.Plan, 50.0) : null;
-            if (vPlan != null) { Utilits.TryApplyTemplate(vPlan, tpl.Plan.TemplateId); cnt++; }
+            View vAlong = (tpl?.Along?.Enabled ?? true) ? CreateBeamAlong(doc, sectionTypeId, beam, $"B{beam.Id.ValueToLong()}_{tag}_Вдоль", tpl?.Along) : null;
+            if (vAlong != null) { Utilits.TryApplyTemplate(vAlong, tpl?.Along?.TemplateId); cnt++; }
+            View vCut = (tpl?.Across?.Enabled ?? true) ? CreateBeamCut(doc, sectionTypeId, beam, $"B{beam.Id.ValueToLong()}_{tag}_Сечение", tpl?.Across, 0) : null;
+            if (vCut != null) { Utilits.TryApplyTemplate(vCut, tpl?.Across?.TemplateId); cnt++; }
+            View vPlan = (tpl?.Plan?.Enabled ?? true) ? CreateBeamPlan(doc, sectionTypeId, beam, $"B{beam.Id.ValueToLong()}_{tag}_Горизонт", tpl?.Plan, 50.0) : null;
+            if (vPlan != null) { Utilits.TryApplyTemplate(vPlan, tpl?.Plan?.TemplateId); cnt++; }
             return cnt;
         }
 

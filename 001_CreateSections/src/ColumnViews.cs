@@ -19,12 +19,12 @@ namespace CreateSections
                 return 0;
 
             int cnt = 0;
-            View vSide = (tpl?.Along?.Enabled ?? true) ? CreateColumnSide(doc, sectionTypeId, column, $"C{column.Id.ValueToLong()}_{tag}_Боковой", tpl.Along) : null;
-            if (vSide != null) { Utilits.TryApplyTemplate(vSide, tpl.Along.TemplateId); cnt++; }
-            View vCut = (tpl?.Across?.Enabled ?? true) ? CreateColumnPlan(doc, sectionTypeId, column, $"C{column.Id.ValueToLong()}_{tag}_Сечение", tpl.Across) : null;
-            if (vCut != null) { Utilits.TryApplyTemplate(vCut, tpl.Across.TemplateId); cnt++; }
-            View vTop = (tpl?.Plan?.Enabled ?? true) ? CreateColumnPlanTop(doc, sectionTypeId, column, $"C{column.Id.ValueToLong()}_{tag}_Горизонт", tpl.Plan) : null;
-            if (vTop != null) { Utilits.TryApplyTemplate(vTop, tpl.Plan.TemplateId); cnt++; }
+            View vSide = (tpl?.Along?.Enabled ?? true) ? CreateColumnSide(doc, sectionTypeId, column, $"C{column.Id.ValueToLong()}_{tag}_Боковой", tpl?.Along) : null;
+            if (vSide != null) { Utilits.TryApplyTemplate(vSide, tpl?.Along?.TemplateId); cnt++; }
+            View vCut = (tpl?.Across?.Enabled ?? true) ? CreateColumnPlan(doc, sectionTypeId, column, $"C{column.Id.ValueToLong()}_{tag}_Сечение", tpl?.Across) : null;
+            if (vCut != null) { Utilits.TryApplyTemplate(vCut, tpl?.Across?.TemplateId); cnt++; }
+            View vTop = (tpl?.Plan?.Enabled ?? true) ? CreateColumnPlanTop(doc, sectionTypeId, column, $"C{column.Id.ValueToLong()}_{tag}_Горизонт", tpl?.Plan) : null;
+            if (vTop != null) { Utilits.TryApplyTemplate(vTop, tpl?.Plan?.TemplateId); cnt++; }
             return cnt;
         }
 

@@ -136,7 +136,7 @@ namespace CreateSections
                                         doc, typeId, w,
                                         $"W{w.Id.ValueToLong()}_F_Вдоль",
                                         res.Common.FW.Along);
-                                    if (v1 != null) { sheetViews.Add(v1); Utilits.TryApplyTemplate(v1, res.Common.FW.Along.TemplateId); }
+                                    if (v1 != null) { sheetViews.Add(v1); Utilits.TryApplyTemplate(v1, res.Common.FW.Along?.TemplateId); }
                                 }
 
                                 if (TemplateEnabled(res.Common.FW.Across))
@@ -145,7 +145,7 @@ namespace CreateSections
                                         doc, typeId, w,
                                         $"W{w.Id.ValueToLong()}_F_Поперек",
                                         res.Common.FW.Across, extraInsideMm: 0.0);
-                                    if (v2 != null) { sheetViews.Add(v2); Utilits.TryApplyTemplate(v2, res.Common.FW.Across.TemplateId); }
+                                    if (v2 != null) { sheetViews.Add(v2); Utilits.TryApplyTemplate(v2, res.Common.FW.Across?.TemplateId); }
                                 }
 
                                 if (TemplateEnabled(res.Common.FW.Plan))
@@ -155,7 +155,7 @@ namespace CreateSections
                                         $"W{w.Id.ValueToLong()}_F_Горизонт",
                                         res.Common.FW.Plan,
                                         totalZDepthMm: 50.0);
-                                    if (v3 != null) { sheetViews.Add(v3); Utilits.TryApplyTemplate(v3, res.Common.FW.Plan.TemplateId); }
+                                    if (v3 != null) { sheetViews.Add(v3); Utilits.TryApplyTemplate(v3, res.Common.FW.Plan?.TemplateId); }
                                 }
 
                                 // Regenerate so the new views have up-to-date extents before they
@@ -216,11 +216,11 @@ namespace CreateSections
                                 var sheetViews = new List<View>();
 
                                 if (TemplateEnabled(res.Common.FW.Along))
-                                { var v1 = ColumnViews.CreateColumnSide(doc, typeId, fi, $"C{fi.Id.ValueToLong()}_F_Боковой", res.Common.FW.Along); if (v1 != null) { sheetViews.Add(v1); Utilits.TryApplyTemplate(v1, res.Common.FW.Along.TemplateId); } }
+                                { var v1 = ColumnViews.CreateColumnSide(doc, typeId, fi, $"C{fi.Id.ValueToLong()}_F_Боковой", res.Common.FW.Along); if (v1 != null) { sheetViews.Add(v1); Utilits.TryApplyTemplate(v1, res.Common.FW.Along?.TemplateId); } }
                                 if (TemplateEnabled(res.Common.FW.Across))
-                                { var v2 = ColumnViews.CreateColumnPlan(doc, typeId, fi, $"C{fi.Id.ValueToLong()}_F_Сечение", res.Common.FW.Across); if (v2 != null) { sheetViews.Add(v2); Utilits.TryApplyTemplate(v2, res.Common.FW.Across.TemplateId); } }
+                                { var v2 = ColumnViews.CreateColumnPlan(doc, typeId, fi, $"C{fi.Id.ValueToLong()}_F_Сечение", res.Common.FW.Across); if (v2 != null) { sheetViews.Add(v2); Utilits.TryApplyTemplate(v2, res.Common.FW.Across?.TemplateId); } }
                                 if (TemplateEnabled(res.Common.FW.Plan))
-                                { var v3 = ColumnViews.CreateColumnPlanTop(doc, typeId, fi, $"C{fi.Id.ValueToLong()}_F_Горизонт", res.Common.FW.Plan); if (v3 != null) { sheetViews.Add(v3); Utilits.TryApplyTemplate(v3, res.Common.FW.Plan.TemplateId); } }
+                                { var v3 = ColumnViews.CreateColumnPlanTop(doc, typeId, fi, $"C{fi.Id.ValueToLong()}_F_Горизонт", res.Common.FW.Plan); if (v3 != null) { sheetViews.Add(v3); Utilits.TryApplyTemplate(v3, res.Common.FW.Plan?.TemplateId); } }
 
                                 doc.Regenerate();
                                 var sheetNumber = SheetUtils.GetMinimalAvailableSheetNumber(doc, usedSheetNumbers);
@@ -259,11 +259,11 @@ namespace CreateSections
                             {
                                 var sheetViews = new List<View>();
                                 if (TemplateEnabled(res.Common.FW.Along))
-                                { var v1 = BeamViews.CreateBeamAlong(doc, typeId, fiBeam, $"B{fiBeam.Id.ValueToLong()}_F_Вдоль", res.Common.FW.Along); if (v1 != null) { sheetViews.Add(v1); Utilits.TryApplyTemplate(v1, res.Common.FW.Along.TemplateId); } }
+                                { var v1 = BeamViews.CreateBeamAlong(doc, typeId, fiBeam, $"B{fiBeam.Id.ValueToLong()}_F_Вдоль", res.Common.FW.Along); if (v1 != null) { sheetViews.Add(v1); Utilits.TryApplyTemplate(v1, res.Common.FW.Along?.TemplateId); } }
                                 if (TemplateEnabled(res.Common.FW.Across))
-                                { var v2 = BeamViews.CreateBeamCut(doc, typeId, fiBeam, $"B{fiBeam.Id.ValueToLong()}_F_Сечение", res.Common.FW.Across, extraPositiveAlongView: 0.0); if (v2 != null) { sheetViews.Add(v2); Utilits.TryApplyTemplate(v2, res.Common.FW.Across.TemplateId); } }
+                                { var v2 = BeamViews.CreateBeamCut(doc, typeId, fiBeam, $"B{fiBeam.Id.ValueToLong()}_F_Сечение", res.Common.FW.Across, extraPositiveAlongView: 0.0); if (v2 != null) { sheetViews.Add(v2); Utilits.TryApplyTemplate(v2, res.Common.FW.Across?.TemplateId); } }
                                 if (TemplateEnabled(res.Common.FW.Plan))
-                                { var v3 = BeamViews.CreateBeamPlan(doc, typeId, fiBeam, $"B{fiBeam.Id.ValueToLong()}_F_Горизонт", res.Common.FW.Plan, backClearance: 50.0); if (v3 != null) { sheetViews.Add(v3); Utilits.TryApplyTemplate(v3, res.Common.FW.Plan.TemplateId); } }
+                                { var v3 = BeamViews.CreateBeamPlan(doc, typeId, fiBeam, $"B{fiBeam.Id.ValueToLong()}_F_Горизонт", res.Common.FW.Plan, backClearance: 50.0); if (v3 != null) { sheetViews.Add(v3); Utilits.TryApplyTemplate(v3, res.Common.FW.Plan?.TemplateId); } }
 
                                 doc.Regenerate();
                                 var sheetNumber = SheetUtils.GetMinimalAvailableSheetNumber(doc, usedSheetNumbers);

@@ -22,8 +22,8 @@ namespace CreateSections
 
             var geo = e.get_Geometry(opt);
             var acc = new List<XYZ>(1024);
-            // Starts from identity; nested instance transforms are multiplied in while recursing
-            // so every point ends in world coordinates.
+            // Starts from identity; instance geometry comes already transformed, so every point
+            // ends in world coordinates.
             Collect(geo, Transform.Identity, acc);
             return acc;
         }
@@ -60,10 +60,9 @@ namespace CreateSections
 
                 if (obj is GeometryInstance gi)
                 {
-                    // Parent transform times the instance transform places nested family geometry
-                    // correctly at any depth.
-                    var acc2 = acc.Multiply(gi.Transform);
-                    Collect(gi.GetInstanceGeometry(), acc2, dst);
+                    // Instance geometry already carries the instance transform, so only the
+                    // parent transform is applied on top of it.
+                    Collect(gi.GetInstanceGeometry(), acc, dst);
                     continue;
                 }
 

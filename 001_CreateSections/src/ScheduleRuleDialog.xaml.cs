@@ -29,12 +29,15 @@ public partial class ScheduleRuleDialog : Window
         FilterValueBox.Text = string.IsNullOrWhiteSpace(filterValue) ? "<Марка>" : filterValue;
     }
 
+    private string _followedName = string.Empty;
+
     private void ScheduleNameBox_TextChanged(object sender, TextChangedEventArgs e)
     {
-        // The template follows the schedule name only while it is blank; once filled it is no
-        // longer overwritten.
-        if (string.IsNullOrWhiteSpace(ViewNameTemplateBox.Text))
+        // The template follows the schedule name while it is blank or still equal to the name;
+        // once the user edits it, it is no longer overwritten.
+        if (string.IsNullOrWhiteSpace(ViewNameTemplateBox.Text) || ViewNameTemplateBox.Text == _followedName)
             ViewNameTemplateBox.Text = ScheduleNameBox.Text;
+        _followedName = ScheduleNameBox.Text;
     }
 
     private void Ok_Click(object sender, RoutedEventArgs e)

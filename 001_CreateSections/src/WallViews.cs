@@ -27,15 +27,14 @@ namespace CreateSections
 
             // Counts only views actually created; a disabled or failed view adds nothing.
             int cnt = 0;
-            // When tpl is null each view is still created, but the later tpl.Along access then
-            // throws, so a null tpl only works if every view creation returns null.
-            View vAlong  = (tpl?.Along?.Enabled  ?? true) ? CreateWallAlong(doc, sectionTypeId, wall, $"W{wall.Id.ValueToLong()}_{tag}_Вдоль", tpl.Along)  : null;
-            if (vAlong != null) { Utilits.TryApplyTemplate(vAlong,  tpl.Along.TemplateId);  cnt++; }
-            View vAcross = (tpl?.Across?.Enabled ?? true) ? CreateWallAcross(doc, sectionTypeId, wall, $"W{wall.Id.ValueToLong()}_{tag}_Поперек", tpl.Across, 0) : null;
-            if (vAcross != null) { Utilits.TryApplyTemplate(vAcross, tpl.Across.TemplateId); cnt++; }
+            // A null tpl, or a null entry in it, still creates that view, with no template applied.
+            View vAlong  = (tpl?.Along?.Enabled  ?? true) ? CreateWallAlong(doc, sectionTypeId, wall, $"W{wall.Id.ValueToLong()}_{tag}_Вдоль", tpl?.Along)  : null;
+            if (vAlong != null) { Utilits.TryApplyTemplate(vAlong,  tpl?.Along?.TemplateId);  cnt++; }
+            View vAcross = (tpl?.Across?.Enabled ?? true) ? CreateWallAcross(doc, sectionTypeId, wall, $"W{wall.Id.ValueToLong()}_{tag}_Поперек", tpl?.Across, 0) : null;
+            if (vAcross != null) { Utilits.TryApplyTemplate(vAcross, tpl?.Across?.TemplateId); cnt++; }
             // The horizontal view is 50 mm deep in total.
-            View vPlan   = (tpl?.Plan?.Enabled   ?? true) ? CreateWallPlan(doc, sectionTypeId, wall, $"W{wall.Id.ValueToLong()}_{tag}_Горизонт", tpl.Plan, 50.0) : null;
-            if (vPlan != null)   { Utilits.TryApplyTemplate(vPlan,   tpl.Plan.TemplateId);   cnt++; }
+            View vPlan   = (tpl?.Plan?.Enabled   ?? true) ? CreateWallPlan(doc, sectionTypeId, wall, $"W{wall.Id.ValueToLong()}_{tag}_Горизонт", tpl?.Plan, 50.0) : null;
+            if (vPlan != null)   { Utilits.TryApplyTemplate(vPlan,   tpl?.Plan?.TemplateId);   cnt++; }
             return cnt;
         }
 

@@ -833,11 +833,11 @@ namespace CreateSections
             }
 
             // This is the fallback when ParameterType is absent or null. A definition counts as
-            // text when the data type id contains "string.text". When neither member exists the id
-            // is empty and the check returns false.
+            // text when the data type id is the text spec, "autodesk.spec:spec.string-…". When
+            // neither member exists the id is empty and the check returns false.
             object dataType = DefinitionGetDataTypeMethod?.Invoke(definition, null);
             string typeId = GetDataTypeId(dataType);
-            return typeId.IndexOf("string.text", StringComparison.OrdinalIgnoreCase) >= 0;
+            return typeId.IndexOf("spec:spec.string-", StringComparison.OrdinalIgnoreCase) >= 0;
         }
 
         /// <summary>

@@ -117,7 +117,7 @@ namespace Autodesk.Revit.DB
         public IEnumerator GetEnumerator() => _items.GetEnumerator();
     }
 
-    /// <summary>A spec, unit or group id such as "autodesk.spec:spec.string.text-2.0.0".</summary>
+    /// <summary>A spec, unit or group id such as "autodesk.spec:spec.string-2.0.0".</summary>
     public class ForgeTypeId : IEquatable<ForgeTypeId>
     {
         internal ForgeTypeId(string typeId) { TypeId = typeId ?? string.Empty; }
@@ -134,7 +134,7 @@ namespace Autodesk.Revit.DB
 
         public static class String
         {
-            public static ForgeTypeId Text => new ForgeTypeId("autodesk.spec:spec.string.text-2.0.0");
+            public static ForgeTypeId Text => new ForgeTypeId("autodesk.spec:spec.string-2.0.0");
         }
     }
 

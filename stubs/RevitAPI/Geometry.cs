@@ -134,9 +134,9 @@ namespace Autodesk.Revit.DB
     {
         private readonly GeometryElement _symbolGeometry;
 
-        internal GeometryInstance(GeometryElement symbolGeometry, Transform transform)
+        public GeometryInstance(IEnumerable<GeometryObject> symbolGeometry, Transform transform)
         {
-            _symbolGeometry = symbolGeometry;
+            _symbolGeometry = new GeometryElement(symbolGeometry);
             Transform = transform;
         }
 

@@ -151,6 +151,29 @@ namespace QuaviBex.Tests
         }
 
         [Fact]
+        public void Vertices_of_instance_geometry_are_placed_once()
+        {
+            var moved = Transform.Identity;
+            moved.Origin = new XYZ(100, 0, 0);
+            var square = TestModel.Rect(0, 0, 1, 1, 0);
+            var loop = new CurveLoop();
+            for (int i = 0; i < 4; i++)
+                loop.Append(Line.CreateBound(square[i], square[(i + 1) % 4]));
+            var symbol = GeometryCreationUtilities.CreateExtrusionGeometry(new[] { loop }, XYZ.BasisZ, 1);
+            var shape = InTransaction(() =>
+            {
+                var ds = DirectShape.CreateElement(_doc, new ElementId(BuiltInCategory.OST_GenericModel));
+                ds.SetShape(new GeometryObject[] { new GeometryInstance(new GeometryObject[] { symbol }, moved) });
+                return ds;
+            });
+
+            var points = GeomVerts.GetWorldVertices(shape);
+
+            Assert.NotEmpty(points);
+            Assert.All(points, p => Assert.InRange(p.X, 100 - 1e-9, 101 + 1e-9));
+        }
+
+        [Fact]
         public void Rename_to_a_taken_name_adds_a_suffix()
         {
             var wall = new Wall(_doc, Line.CreateBound(XYZ.Zero, new XYZ(20, 0, 0)), 0.656, 10);
