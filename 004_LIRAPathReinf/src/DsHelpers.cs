@@ -21,7 +21,7 @@ namespace LIRA_PathReinf
             if (p.StorageType == StorageType.String)
             {
                 double v;
-                if (double.TryParse(p.AsString().Replace(',', '.'),
+                if (double.TryParse(p.AsString()?.Replace(',', '.'),
                     System.Globalization.NumberStyles.Float,
                     System.Globalization.CultureInfo.InvariantCulture, out v))
                     return v;
@@ -92,7 +92,7 @@ namespace LIRA_PathReinf
             if (p.StorageType == StorageType.String)
             {
                 double v;
-                if (double.TryParse(p.AsString().Replace(',', '.'),
+                if (double.TryParse(p.AsString()?.Replace(',', '.'),
                     System.Globalization.NumberStyles.Float,
                     System.Globalization.CultureInfo.InvariantCulture, out v))
                     return v;
@@ -171,9 +171,9 @@ namespace LIRA_PathReinf
                         var dx = Math.Abs(b.Max.X - b.Min.X);
                         var dy = Math.Abs(b.Max.Y - b.Min.Y);
 
-                        // For a vertical host the comparison uses Y against Z, so the "X" bucket
-                        // there means the horizontal run along Y and the "Y" bucket means the
-                        // vertical run; X extent is ignored, which suits walls running along Y.
+                        // For a vertical host the comparison uses the horizontal extent in plan
+                        // against Z, so the "X" bucket there means the horizontal run along the
+                        // wall, whatever its direction, and the "Y" bucket means the vertical run.
                         if (host.Kind == HostKind.Slab)
                         {
                             // Для горизонталей: если dx >= dy, то X-направление, иначе Y-направление
@@ -184,9 +184,9 @@ namespace LIRA_PathReinf
                         }
                         else // Вертикаль
                         {
-                            // Для вертикалей: если dy >= dz, то первое направление, иначе второе
+                            // Для вертикалей: если горизонталь >= dz, то первое направление, иначе второе
                             var dz = Math.Abs(b.Max.Z - b.Min.Z);
-                            if (dy >= dz)
+                            if (Math.Sqrt(dx * dx + dy * dy) >= dz)
                                 xDirectionRows.Add(di);
                             else
                                 yDirectionRows.Add(di);
@@ -212,12 +212,13 @@ namespace LIRA_PathReinf
                         }
                         else // Вертикаль
                         {
-                            // Для вертикалей: ширина по Y vs ширина по Z
-                            double yMin, yMax, zMin, zMax;
+                            // Для вертикалей: ширина в плане (X и Y) vs ширина по Z
+                            double xMin, xMax, yMin, yMax, zMin, zMax;
+                            GetMinMaxVerts(di.Vertices, 'X', out xMin, out xMax);
                             GetMinMaxVerts(di.Vertices, 'Y', out yMin, out yMax);
                             GetMinMaxVerts(di.Vertices, 'Z', out zMin, out zMax);
 
-                            double dy = yMax - yMin;
+                            double dy = Math.Sqrt((xMax - xMin) * (xMax - xMin) + (yMax - yMin) * (yMax - yMin));
                             double dz = zMax - zMin;
 
                             if (dy >= dz)
@@ -419,13 +420,10 @@ namespace LIRA_PathReinf
                     case GeometryInstance gi:
                         {
                             var inner = gi.GetInstanceGeometry();
-                            // The transform is composed before recursion so nested instances end
-                            // in model coordinates; GetInstanceGeometry already returns
-                            // transformed geometry, so the outer transform is applied on top of
-                            // that.
-                            var tr2 = tr.Multiply(gi.Transform);
+                            // GetInstanceGeometry already returns transformed geometry, so only
+                            // the outer transform is applied on top of it.
                             if (inner != null)
-                                CollectVertices(inner, tr2, outPts);
+                                CollectVertices(inner, tr, outPts);
                         }
                         break;
                 }

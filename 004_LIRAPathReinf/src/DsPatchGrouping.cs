@@ -36,9 +36,9 @@ namespace LIRA_PathReinf
                 for (int i = 0; i < list.Count; i++)
                     for (int j = i + 1; j < list.Count; j++)
                     {
-                        // The host kind of the key picks the projection plane. Slabs use XY; every
-                        // other kind uses YZ in world axes, so a wall running along X is judged by
-                        // its Y and Z extents.
+                        // The host kind of the key picks the test. Slabs use the XY projection;
+                        // every other kind uses the full box gap in X, Y and Z, so members of a
+                        // wall in any direction are kept apart by their spacing along it.
                         if (BboxTouchOrClose(list[i].Bbox, list[j].Bbox, tol, kv.Key.Host.Kind))
                             uf.Union(i, j);
                     }
@@ -109,10 +109,10 @@ namespace LIRA_PathReinf
                 }
                 else
                 {
-                    // для стен и остального — по Y/Z
-                    double sy = Math.Abs(bb.Max.Y - bb.Min.Y); // ft
-                    // Same YZ projection as BboxTouchOrClose, so a wall along X gets thickness ×
-                    // height rather than length × height.
+                    // для стен и остального — длина в плане × высота
+                    double sy = Math.Sqrt(Math.Pow(bb.Max.X - bb.Min.X, 2) + Math.Pow(bb.Max.Y - bb.Min.Y, 2)); // ft
+                    // The length in plan holds for a wall in any direction, so the estimate is
+                    // length × height.
                     double sz = Math.Abs(bb.Max.Z - bb.Min.Z); // ft
                     area += sy * sz;                               // ft²
                 }
@@ -124,7 +124,7 @@ namespace LIRA_PathReinf
 
         /// <summary>
         /// Касание/смыкание по расстоянию между BBox‑интервалами с учётом допуска tol.
-        /// Для стен — проекция на YZ; для плит — на XY.
+        /// Для стен — зазор по X, Y и Z; для плит — проекция на XY.
         /// </summary>
         private static bool BboxTouchOrClose(BoundingBoxXYZ a, BoundingBoxXYZ b, double tol, HostKind kind)
         {
@@ -152,17 +152,20 @@ namespace LIRA_PathReinf
             }
             else
             {
-                // Стены: работаем по Y/Z
+                // Стены: работаем по X/Y/Z
+                double minX1 = Math.Min(a.Min.X, a.Max.X), maxX1 = Math.Max(a.Min.X, a.Max.X);
                 double minY1 = Math.Min(a.Min.Y, a.Max.Y), maxY1 = Math.Max(a.Min.Y, a.Max.Y);
                 double minZ1 = Math.Min(a.Min.Z, a.Max.Z), maxZ1 = Math.Max(a.Min.Z, a.Max.Z);
 
+                double minX2 = Math.Min(b.Min.X, b.Max.X), maxX2 = Math.Max(b.Min.X, b.Max.X);
                 double minY2 = Math.Min(b.Min.Y, b.Max.Y), maxY2 = Math.Max(b.Min.Y, b.Max.Y);
                 double minZ2 = Math.Min(b.Min.Z, b.Max.Z), maxZ2 = Math.Max(b.Min.Z, b.Max.Z);
 
+                double dx = Math.Max(0, Math.Max(minX2 - maxX1, minX1 - maxX2));
                 double dy = Math.Max(0, Math.Max(minY2 - maxY1, minY1 - maxY2));
                 double dz = Math.Max(0, Math.Max(minZ2 - maxZ1, minZ1 - maxZ2));
 
-                return Math.Sqrt(dy * dy + dz * dz) <= tol;
+                return Math.Sqrt(dx * dx + dy * dy + dz * dz) <= tol;
             }
         }
 
@@ -214,10 +217,10 @@ namespace LIRA_PathReinf
 
                     if (hostPlane == null)
                     {
-                        // Entries with no host plane still get a (0,0,0,0) range so ranges[i]
-                        // stays aligned with list[i]. Such a degenerate range sits at the plane
-                        // origin and can merge with any real range lying within tol of (0,0).
-                        ranges.Add((0, 0, 0, 0));
+                        // Entries with no host plane still get a range so ranges[i] stays aligned
+                        // with list[i]. The range is NaN, which touches no other, so such an entry
+                        // forms a patch of its own.
+                        ranges.Add((double.NaN, double.NaN, double.NaN, double.NaN));
                         continue;
                     }
 
@@ -232,7 +235,7 @@ namespace LIRA_PathReinf
                         var bb = ds.Bbox;
                         if (bb == null)
                         {
-                            ranges.Add((0, 0, 0, 0));
+                            ranges.Add((double.NaN, double.NaN, double.NaN, double.NaN));
                             continue;
                         }
 

@@ -133,7 +133,8 @@ namespace LIRA_PathReinf
 
         /// <summary>
         /// Gathers candidate lines from geometry, dependent curve elements and the location curve,
-        /// in that order, so the first candidate wins unless the direction filter removes it.
+        /// in that order, so the first candidate wins unless the bar-length or direction filter
+        /// removes it.
         /// </summary>
         internal static Line ExtractPathLinePreferNonBar(
         PathReinforcement pr,
@@ -185,6 +186,12 @@ namespace LIRA_PathReinf
                 cand.Add(baseLine);
 
             if (cand.Count == 0) return null;
+
+            // A line within 5 % (at least 10 mm) of the bar length is taken for a bar, as in
+            // PathReinPlacer; the other lines are preferred when there are any.
+            double lenTolFt = Math.Max(0.05 * barLenFt, UnitUtils.ConvertToInternalUnits(10.0, UnitTypeId.Millimeters));
+            var nonBar = cand.Where(l => Math.Abs(l.Length - barLenFt) > lenTolFt).ToList();
+            if (barLenFt > 1e-9 && nonBar.Count > 0) cand = nonBar;
 
             // A line counts as matching the chosen direction when it is nearly perpendicular to
             // that axis (|cos| at most 0.2, roughly 78 to 102 degrees); if none match, all

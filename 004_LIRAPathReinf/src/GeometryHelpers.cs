@@ -135,6 +135,7 @@ namespace LIRA_PathReinf
                 View = doc.ActiveView
             };
             var ge = el.get_Geometry(opt);
+            if (ge == null) return null;
             Plane chosenPlane = null;
 
             foreach (GeometryObject gobj in ge)
@@ -145,18 +146,20 @@ namespace LIRA_PathReinf
 
                     if (kind == HostKind.Slab)
                     {
-                        // For floors the outline is taken from the highest planar face, taken to
-                        // be the top surface.
+                        // For floors the outline is taken from the highest upward-facing planar
+                        // face, taken to be the top surface.
                         largest = s.Faces.OfType<PlanarFace>()
+                                      .Where(f => f.FaceNormal.Z > 1e-6)
                                       .OrderByDescending(f => f.Origin.Z)
                                       .FirstOrDefault();
                     }
                     else
                     {
-                        // For walls the first vertical planar face is chosen; the ordering only
-                        // groups vertical faces ahead, it does not compare sizes.
+                        // For walls the largest vertical planar face is chosen, so a narrow end
+                        // face never stands for the wall.
                         largest = s.Faces.OfType<PlanarFace>()
                                       .OrderByDescending(f => Math.Abs(f.FaceNormal.Z) < 1e-6 ? 1 : 0)
+                                      .ThenByDescending(f => f.Area)
                                       .FirstOrDefault();
                     }
 
@@ -170,7 +173,7 @@ namespace LIRA_PathReinf
                         {
                             var cLoop = new CurveLoop();
                             foreach (Edge edg in eaArr)
-                                cLoop.Append(edg.AsCurve());
+                                cLoop.Append(edg.AsCurveFollowingFace(largest));
                             listOfOuters.Add(cLoop);
                         }
                         // Only the first solid that has a suitable planar face is used.

@@ -110,9 +110,10 @@ namespace LIRA_PathReinf
                     {
                         // Раскрашиваем по недостатку, если он есть
                         double deficit = AS_sel - A_addTotal;
-                        // Deficits at or below 1e-6 count as fully covered and take the background
-                        // colour.
-                        if (deficit > 1e-6)
+                        // The background mesh counts towards cover, as in the logged deficit: what
+                        // is left after it, at or below 1e-6, counts as fully covered and takes the
+                        // background colour; otherwise the cell is coloured by AS less the bars.
+                        if (deficit - A_bg > 1e-6)
                         {
                             var c = PickScaleColorByValue(coverScale, deficit);
                             var ogs = GetOrCreateOgs(doc, ogsCache, c.A, c.R, c.G, c.B, solidFillId);
@@ -378,6 +379,12 @@ namespace LIRA_PathReinf
 
             if (pr.Location is LocationCurve lc && lc.Curve is Line l0) cands.Add(l0);
             if (cands.Count == 0) return null;
+
+            // A line within 5 % (at least 10 mm) of the bar length is taken for a bar, as in
+            // PathReinPlacer; the other lines are preferred when there are any.
+            double lenTolFt = Math.Max(0.05 * barLenFt, UnitUtils.ConvertToInternalUnits(10.0, UnitTypeId.Millimeters));
+            var nonBar = cands.Where(l => Math.Abs(l.Length - barLenFt) > lenTolFt).ToList();
+            if (barLenFt > 1e-9 && nonBar.Count > 0) cands = nonBar;
 
             // пытаюсь исключить траекторию с осью стержней (если dirSel задан)
             if (!string.IsNullOrEmpty(dirSel) && dirSel.ToUpperInvariant() == "X" && axes != null && axes.X != null)

@@ -235,7 +235,13 @@ namespace Autodesk.Revit.DB
     public class CurveLoop : IEnumerable<Curve>
     {
         private readonly List<Curve> _curves = new List<Curve>();
-        public void Append(Curve curve) => _curves.Add(curve);
+        /// <summary>Adds a curve that starts where the last one ends; any other curve is refused, as in Revit.</summary>
+        public void Append(Curve curve)
+        {
+            if (_curves.Count > 0 && !_curves[_curves.Count - 1].GetEndPoint(1).IsAlmostEqualTo(curve.GetEndPoint(0)))
+                throw new Autodesk.Revit.Exceptions.ArgumentException("The curve is not contiguous with the curves in the loop.");
+            _curves.Add(curve);
+        }
         public IEnumerator<Curve> GetEnumerator() => _curves.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -272,6 +278,12 @@ namespace Autodesk.Revit.DB
         internal Edge(Line line) { _line = line; }
         public Reference Reference { get; internal set; }
         public Curve AsCurve() => _line;
+
+        /// <summary>The edge's curve running the way the face's loop goes around it.</summary>
+        public Curve AsCurveFollowingFace(Face faceForDir) =>
+            faceForDir is PlanarFace pf && !pf.HasSide(_line.GetEndPoint(0), _line.GetEndPoint(1))
+                ? Line.CreateBound(_line.GetEndPoint(1), _line.GetEndPoint(0)).WithReference(_line.Reference)
+                : _line;
         public IList<XYZ> Tessellate() => _line.Tessellate();
     }
 
@@ -298,6 +310,10 @@ namespace Autodesk.Revit.DB
         public XYZ Origin { get; }
         public override double Area => Solid.PolygonNormal(_corners).GetLength() / 2.0;
         public override Mesh Triangulate() => new Mesh(_corners);
+
+        /// <summary>Whether the face's loop goes from a to b along one of its sides.</summary>
+        internal bool HasSide(XYZ a, XYZ b) =>
+            Enumerable.Range(0, _corners.Count).Any(i => _corners[i].IsAlmostEqualTo(a) && _corners[(i + 1) % _corners.Count].IsAlmostEqualTo(b));
     }
 
     public class FaceArray : IEnumerable

@@ -155,17 +155,7 @@ namespace QuaviBex.Tests
         {
             var moved = Transform.Identity;
             moved.Origin = new XYZ(100, 0, 0);
-            var square = TestModel.Rect(0, 0, 1, 1, 0);
-            var loop = new CurveLoop();
-            for (int i = 0; i < 4; i++)
-                loop.Append(Line.CreateBound(square[i], square[(i + 1) % 4]));
-            var symbol = GeometryCreationUtilities.CreateExtrusionGeometry(new[] { loop }, XYZ.BasisZ, 1);
-            var shape = InTransaction(() =>
-            {
-                var ds = DirectShape.CreateElement(_doc, new ElementId(BuiltInCategory.OST_GenericModel));
-                ds.SetShape(new GeometryObject[] { new GeometryInstance(new GeometryObject[] { symbol }, moved) });
-                return ds;
-            });
+            var shape = TestModel.AddDirectShape(_doc, TestModel.Rect(0, 0, 1, 1, 0), XYZ.BasisZ, placed: moved);
 
             var points = GeomVerts.GetWorldVertices(shape);
 

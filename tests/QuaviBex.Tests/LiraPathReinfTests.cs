@@ -55,6 +55,52 @@ namespace QuaviBex.Tests
             Assert.Equal(HostKind.Wall, wall.Kind);
             Assert.Equal(250, wall.ThicknessMm, 6);
             Assert.Equal(0.0, wall.Plane.Normal.Z, 9);
+            Assert.Null(GeometryHelpers.ReadHostConstruct(_doc, new Level(_doc, "Уровень 2", 20)));
+            // Faces in another order: a floor's side face level with its top comes first; a wall's end face comes first.
+            var slabFirstSide = TestModel.AddDirectShape(_doc, new[] { new XYZ(0, 30, 10), new XYZ(0, 30, 9), new XYZ(4, 30, 9), new XYZ(4, 30, 10) },
+                new XYZ(0, 5, 0), BuiltInCategory.OST_Floors);
+            var wallFirstEnd = TestModel.AddDirectShape(_doc, new[] { new XYZ(0, 40.4, 0), new XYZ(0, 40, 0), new XYZ(20, 40, 0), new XYZ(20, 40.4, 0) },
+                new XYZ(0, 0, 10), BuiltInCategory.OST_Walls);
+            Assert.Equal(1.0, GeometryHelpers.ReadHostConstruct(_doc, slabFirstSide).Plane.Normal.Z, 9);
+            Assert.Equal(1.0, Math.Abs(GeometryHelpers.ReadHostConstruct(_doc, wallFirstEnd).Plane.Normal.Y), 9);
+        }
+
+        [Fact]
+        public void Shapes_read_an_empty_text_area_as_zero_and_instance_vertices_once()
+        {
+            var doc = new Document();
+            TestModel.BindProjectParameter(doc, "Lira.AS1.Полная", SpecTypeId.String.Text, BuiltInCategory.OST_GenericModel);
+            var moved = Transform.Identity;
+            moved.Origin = new XYZ(100, 0, 0);
+            var ds = TestModel.AddDirectShape(doc, TestModel.Rect(0, 0, 1, 1, 0), XYZ.BasisZ, placed: moved);
+
+            var info = Assert.Single(DsHelpers.ReadDsAsParameters(doc, new[] { ds }));
+            DsHelpers.ReadAsParametersForOne(doc, info);
+
+            Assert.Equal(0.0, info.AS1_Full);
+            Assert.All(DsHelpers.GetDsVertices(ds), p => Assert.InRange(p.X, 100 - 1e-9, 101 + 1e-9));
+        }
+
+        [Fact]
+        public void Cells_on_a_wall_along_X_run_along_it_and_stay_apart()
+        {
+            var wall = new Wall(_doc, Line.CreateBound(new XYZ(0, 20, 0), new XYZ(40, 20, 0)), 250 * Mm, 10);
+            var cells = new[] { 2.0, 20.0 }.Select(x => TestModel.AddDirectShape(_doc,
+                new[] { new XYZ(x, 20, 1), new XYZ(x + 2000 * Mm, 20, 1), new XYZ(x + 2000 * Mm, 20, 1 + 1000 * Mm), new XYZ(x, 20, 1 + 1000 * Mm) },
+                new XYZ(0, 2 * Mm, 0))).ToList();
+            TestModel.InTransaction(_doc, () => cells[0].LookupParameter("Lira.Координаты").Set(string.Join("\n",
+                new[] { new XYZ(2, 20, 1), new XYZ(2 + 2000 * Mm, 20, 1 + 1000 * Mm) }.Select(p => FormattableString.Invariant($"{p.X * 0.3048};{p.Y * 0.3048};{p.Z * 0.3048}")))));
+            var infos = DsHelpers.ReadDsAsParameters(_doc, cells);
+            var host = GeometryHelpers.ReadHostConstruct(_doc, wall);
+            infos.ForEach(d => d.Host = host);
+
+            var buckets = DsHelpers.BucketByDominantDirection(infos, true, false, false, true);
+            var patches = DsPatchGrouping.BuildPatches(buckets, 10);
+
+            Assert.Equal(2, buckets.Single(b => b.Key.Direction == "X").Value.Count);
+            Assert.Empty(buckets.Single(b => b.Key.Direction == "Y").Value);
+            Assert.Equal(2, patches.Count);
+            Assert.All(patches, p => Assert.Equal(2.0, p.ApproxAreaM2, 2));
         }
 
         [Fact]
@@ -151,7 +197,8 @@ namespace QuaviBex.Tests
         {
             new FillPatternElement(_doc, "Сплошная заливка", isSolidFill: true);
             File.WriteAllText(Path.Combine(_dataDir, "ScaleForResult.json"),
-                "{ \"Rows\": [ { \"Area\": 5.65, \"A\": 255, \"R\": 0, \"G\": 200, \"B\": 0, \"IsOverflow\": false }," +
+                "{ \"Rows\": [ { \"Area\": 3, \"A\": 255, \"R\": 0, \"G\": 0, \"B\": 250, \"IsOverflow\": false }," +
+                " { \"Area\": 5.65, \"A\": 255, \"R\": 0, \"G\": 200, \"B\": 0, \"IsOverflow\": false }," +
                 " { \"Area\": 12, \"A\": 255, \"R\": 250, \"G\": 250, \"B\": 0, \"IsOverflow\": false }," +
                 " { \"Area\": 0, \"A\": 255, \"R\": 250, \"G\": 0, \"B\": 0, \"IsOverflow\": true } ] }");
             var reinforced = Cell(2, 10);
@@ -167,7 +214,7 @@ namespace QuaviBex.Tests
 
             Assert.Equal(3, coloured);
             Assert.Contains("1003: Над элементом нет ни одного допа", logged);
-            Assert.Equal((0, 200, 0), Colour(reinforced));   // 10 − 5.65 of Ø12/200 left
+            Assert.Equal((0, 0, 250), Colour(reinforced));   // 10 within the mesh's 5.65 and Ø12/200's 5.65: background
             Assert.Equal((250, 250, 0), Colour(bare));       // 11, no bars over it
             Assert.Equal((250, 0, 0), Colour(heavy));        // past the last row
         }

@@ -24,8 +24,12 @@ namespace QuaviBex.Tests
         public static XYZ[] Rect(double x0, double y0, double x1, double y1, double z) =>
             new[] { new XYZ(x0, y0, z), new XYZ(x1, y0, z), new XYZ(x1, y1, z), new XYZ(x0, y1, z) };
 
-        /// <summary>A Generic Model DirectShape extruded from a polygon, as 006 makes them.</summary>
-        public static DirectShape AddDirectShape(Document doc, IList<XYZ> polygon, XYZ extrusion = null)
+        /// <summary>
+        /// A Generic Model DirectShape extruded from a polygon, as 006 makes them; in another category, or
+        /// as instance geometry placed by a transform, when asked.
+        /// </summary>
+        public static DirectShape AddDirectShape(Document doc, IList<XYZ> polygon, XYZ extrusion = null,
+            BuiltInCategory category = BuiltInCategory.OST_GenericModel, Transform placed = null)
         {
             return InTransaction(doc, () =>
             {
@@ -33,8 +37,9 @@ namespace QuaviBex.Tests
                 for (int i = 0; i < polygon.Count; i++)
                     loop.Append(Line.CreateBound(polygon[i], polygon[(i + 1) % polygon.Count]));
                 extrusion ??= new XYZ(0, 0, 0.00656168);
-                var ds = DirectShape.CreateElement(doc, new ElementId(BuiltInCategory.OST_GenericModel));
-                ds.SetShape(new GeometryObject[] { GeometryCreationUtilities.CreateExtrusionGeometry(new[] { loop }, extrusion, extrusion.GetLength()) });
+                var ds = DirectShape.CreateElement(doc, new ElementId(category));
+                GeometryObject solid = GeometryCreationUtilities.CreateExtrusionGeometry(new[] { loop }, extrusion, extrusion.GetLength());
+                ds.SetShape(new[] { placed == null ? solid : new GeometryInstance(new[] { solid }, placed) });
                 return ds;
             });
         }

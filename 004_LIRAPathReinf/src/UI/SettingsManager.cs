@@ -45,10 +45,8 @@ namespace LIRA_PathReinf.UI
             // settings.json behind.
             var tmp = JsonPath + ".tmp";
             File.WriteAllText(tmp, json, new UTF8Encoding(false));
-            // The old file is deleted before the move because File.Move without overwrite throws
-            // when the target exists.
-            if (File.Exists(JsonPath)) File.Delete(JsonPath);
-            File.Move(tmp, JsonPath);
+            // The move overwrites the old file in one step, so a failed move leaves it untouched.
+            File.Move(tmp, JsonPath, overwrite: true);
         }
         catch { }
     }
