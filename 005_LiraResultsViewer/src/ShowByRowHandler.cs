@@ -102,7 +102,7 @@ namespace LiraResultsViewer
                     {
                         var s = p.AsString();
                         if (string.IsNullOrWhiteSpace(s)) return null;
-                        if (double.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out var d))
+                        if (double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var d))
                             return d;
                         if (double.TryParse(s, out d))
                             return d;

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
@@ -42,6 +43,31 @@ namespace QuaviBex.Tests
             new ShowByRowHandler { ParamName = Param, LowerBound = 1.0, UpperBound = 2.0 }.Execute(_uiApp);
 
             Assert.Equal(new[] { true, false, true }, shapes.Select(b => b.IsHidden(_view)));
+        }
+
+        [Fact]
+        public void Show_by_row_reads_a_decimal_comma_as_a_Russian_Windows_does()
+        {
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("ru-RU");
+            try
+            {
+                TestModel.BindProjectParameter(_doc, "Lira.AS2.Прочность", SpecTypeId.String.Text, BuiltInCategory.OST_GenericModel);
+                var shape = Shape(null);
+                TestModel.InTransaction(_doc, () =>
+                {
+                    shape.LookupParameter("Lira.AS2.Прочность").Set("1,5");
+                    _view.HideElements(new List<ElementId> { shape.Id });
+                });
+
+                new ShowByRowHandler { ParamName = "Lira.AS2.Прочность", LowerBound = 1.0, UpperBound = 2.0 }.Execute(_uiApp);
+
+                Assert.False(shape.IsHidden(_view));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]
