@@ -731,7 +731,7 @@
             foreach (var r in refs)
                 arr.Append(r);
 
-            // Ось размера: направление линий группы в плоскости вида
+            // Ось размера: Dir3D группы — в плоскости вида поперёк её линий
             XYZ viewDir = view.ViewDirection.Normalize();
 
             XYZ dirAlong = group.Dir3D.Normalize();
@@ -752,8 +752,8 @@
             double minProj = 0, maxProj = 0;
             XYZ referencePoint = XYZ.Zero;
 
-            // Endpoints are projected on the group direction itself. The first endpoint becomes
-            // the anchor, so the dimension line lies along the group, passing through that anchor.
+            // Endpoints are projected on Dir3D, which runs across the group's lines. The first
+            // endpoint becomes the anchor, so the dimension line crosses the group through it.
             foreach (var item in group.Items)
             {
                 Line ln = item.Line;
