@@ -187,6 +187,11 @@ namespace Intersection
                     return Result.Succeeded;
                 }
 
+                // DS без пригодной геометрии (нет Solid'ов или BBox) тоже без хоста
+                foreach (var ds in dsElements)
+                    if (!dsInfos.Any(info => info.Element.Id == ds.Id))
+                        unassignedIds.Add(ds.Id);
+
                 //
                 // 3) Основной цикл назначения DS → Host
                 //
