@@ -513,8 +513,8 @@ namespace RevitDirectShape
             // Временная подмена пути к SP и её откат в finally
             var oldSp = app.SharedParametersFilename;
             // The shared-parameter path is an application-wide setting, so it is swapped only for
-            // this call and restored in the finally block; an exception thrown between here and
-            // the try leaves it pointing at the plugin file.
+            // this call and restored in the finally block, which also covers a file that cannot
+            // be opened and a group that cannot be created.
             app.SharedParametersFilename = spPath;
             // OpenSharedParameterFile reads whatever SharedParametersFilename currently names,
             // which is why the path must be set first; it can return null, which is checked below.
@@ -545,17 +545,17 @@ namespace RevitDirectShape
                 return null;
             }
 
-            // This null check runs after the local helpers are declared but before either is
-            // called, so FindDefinitionInSpFileByName never sees a null spFile.
-            if (spFile is null)
-                throw new InvalidOperationException("Не удалось открыть файл общих параметров.");
-
-            // Группа/категория параметра в Свойствах
-            DefinitionGroup defGroup = spFile.Groups["RDSD_Params"]
-                                       ?? spFile.Groups.Create("RDSD_Params");
-
             try
             {
+                // This null check runs after the local helpers are declared but before either is
+                // called, so FindDefinitionInSpFileByName never sees a null spFile.
+                if (spFile is null)
+                    throw new InvalidOperationException("Не удалось открыть файл общих параметров.");
+
+                // Группа/категория параметра в Свойствах
+                DefinitionGroup defGroup = spFile.Groups["RDSD_Params"]
+                                           ?? spFile.Groups.Create("RDSD_Params");
+
                 foreach (var name in names)
                 {
                     // Есть ли уже в проекте?
