@@ -188,8 +188,9 @@ namespace Intersection
                 }
 
                 // DS без пригодной геометрии (нет Solid'ов или BBox) тоже без хоста
+                var validDsIds = new HashSet<ElementId>(dsInfos.Select(info => info.Element.Id));
                 foreach (var ds in dsElements)
-                    if (!dsInfos.Any(info => info.Element.Id == ds.Id))
+                    if (!validDsIds.Contains(ds.Id))
                         unassignedIds.Add(ds.Id);
 
                 //
