@@ -187,11 +187,7 @@ namespace LIRA_PathReinf
 
             if (cand.Count == 0) return null;
 
-            // A line within 5 % (at least 10 mm) of the bar length is taken for a bar, as in
-            // PathReinPlacer; the other lines are preferred when there are any.
-            double lenTolFt = Math.Max(0.05 * barLenFt, UnitUtils.ConvertToInternalUnits(10.0, UnitTypeId.Millimeters));
-            var nonBar = cand.Where(l => Math.Abs(l.Length - barLenFt) > lenTolFt).ToList();
-            if (barLenFt > 1e-9 && nonBar.Count > 0) cand = nonBar;
+            cand = PreferNonBarLines(cand, barLenFt);
 
             // A line counts as matching the chosen direction when it is nearly perpendicular to
             // that axis (|cos| at most 0.2, roughly 78 to 102 degrees); if none match, all
@@ -218,6 +214,17 @@ namespace LIRA_PathReinf
             }
 
             return cand[0];
+        }
+
+        /// <summary>
+        /// A line within 5 % (at least 10 mm) of the bar length is taken for a bar, as in
+        /// PathReinPlacer: the other lines are returned when there are any, else all of them.
+        /// </summary>
+        internal static List<Line> PreferNonBarLines(List<Line> lines, double barLenFt)
+        {
+            double lenTolFt = Math.Max(0.05 * barLenFt, UnitUtils.ConvertToInternalUnits(10.0, UnitTypeId.Millimeters));
+            var nonBar = lines.Where(l => Math.Abs(l.Length - barLenFt) > lenTolFt).ToList();
+            return barLenFt > 1e-9 && nonBar.Count > 0 ? nonBar : lines;
         }
 
         /// <summary>

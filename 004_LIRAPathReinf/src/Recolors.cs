@@ -380,11 +380,7 @@ namespace LIRA_PathReinf
             if (pr.Location is LocationCurve lc && lc.Curve is Line l0) cands.Add(l0);
             if (cands.Count == 0) return null;
 
-            // A line within 5 % (at least 10 mm) of the bar length is taken for a bar, as in
-            // PathReinPlacer; the other lines are preferred when there are any.
-            double lenTolFt = Math.Max(0.05 * barLenFt, UnitUtils.ConvertToInternalUnits(10.0, UnitTypeId.Millimeters));
-            var nonBar = cands.Where(l => Math.Abs(l.Length - barLenFt) > lenTolFt).ToList();
-            if (barLenFt > 1e-9 && nonBar.Count > 0) cands = nonBar;
+            cands = ExistingPrUtils.PreferNonBarLines(cands, barLenFt);
 
             // пытаюсь исключить траекторию с осью стержней (если dirSel задан)
             if (!string.IsNullOrEmpty(dirSel) && dirSel.ToUpperInvariant() == "X" && axes != null && axes.X != null)
